@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using ZalsaNia.Mcp.LocalProtocol;
+
+namespace RenvaLin.Server;
+
+/// <summary>Consistent Revit-host state exposed to MCP resources and diagnostics.</summary>
+public sealed class McpHostSnapshot
+{
+    public string RevitInstanceId { get; init; } = string.Empty;
+    public IReadOnlyList<RevitDocumentInfo> Documents { get; init; } = Array.Empty<RevitDocumentInfo>();
+    public string ActiveDocumentInstanceId { get; init; }
+}

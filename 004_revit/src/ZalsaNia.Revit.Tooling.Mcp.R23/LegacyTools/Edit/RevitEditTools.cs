@@ -1,0 +1,420 @@
+using System.ComponentModel;
+using System.Globalization;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ZalsaNia.Revit.Contracts;
+using ZalsaNia.Revit.Tooling.Compatibility;
+using ZalsaNia.Revit.ToolModel;
+
+namespace ZalsaNia.Revit.Tooling.LegacyTools.Edit;
+
+// Document-modifying tools.
+// Every tool runs on the Revit executor inside a transaction that rolls back on failure.
+
+internal sealed class RevitEditTools
+{
+    private readonly IRevitExecutor _executor;
+    private readonly IAgentLog _log;
+
+    public RevitEditTools(IRevitExecutor executor, IAgentLog log)
+    {
+        _executor = executor ?? throw new ArgumentNullException(nameof(executor));
+        _log = log ?? throw new ArgumentNullException(nameof(log));
+    }
+
+    // --- Single element edits ----------------------------------------------------
+
+    public Task<RevitWriteResult> MoveElementAsync(
+        [Description("ElementId of the element to move.")] long elementId,
+        [Description("Translation along X (feet).")] double dx,
+        [Description("Translation along Y (feet).")] double dy,
+        [Description("Translation along Z (feet).")] double dz)
+    {
+        return RunInTransactionAsync("move_element", doc =>
+        {
+            var id = elementId.ToElementId();
+            if (doc.GetElement(id) is null)
+            {
+                throw new InvalidOperationException($"Element {elementId} not found.");
+            }
+
+            ElementTransformUtils.MoveElement(doc, id, new XYZ(dx, dy, dz));
+            return (1, new[] { elementId }, $"Moved element {elementId} by ({dx}, {dy}, {dz}) ft.");
+        });
+    }
+
+    public Task<RevitWriteResult> RotateElementAsync(
+        [Description("ElementId of the element to rotate.")] long elementId,
+        [Description("Rotation angle in radians (counter-clockwise when looking down the axis).")] double angleRadians,
+        [Description("Axis start point X (feet).")] double axisX1 = 0.0,
+        [Description("Axis start point Y (feet).")] double axisY1 = 0.0,
+        [Description("Axis start point Z (feet).")] double axisZ1 = 0.0,
+        [Description("Axis end point X (feet).")] double axisX2 = 0.0,
+        [Description("Axis end point Y (feet).")] double axisY2 = 0.0,
+        [Description("Axis end point Z (feet); defaults to a vertical axis.")] double axisZ2 = 1.0)
+    {
+        return RunInTransactionAsync("rotate_element", doc =>
+        {
+            var id = elementId.ToElementId();
+            if (doc.GetElement(id) is null)
+            {
+                throw new InvalidOperationException($"Element {elementId} not found.");
+            }
+
+            var start = new XYZ(axisX1, axisY1, axisZ1);
+            var end = new XYZ(axisX2, axisY2, axisZ2);
+            if (start.IsAlmostEqualTo(end))
+            {
+                // Degenerate (zero-length) axis — rotate around a unit vertical axis at the start.
+                end = start + XYZ.BasisZ;
+            }
+
+            var axis = Line.CreateBound(start, end);
+            ElementTransformUtils.RotateElement(doc, id, axis, angleRadians);
+            return (1, new[] { elementId }, $"Rotated element {elementId} by {angleRadians} rad.");
+        });
+    }
+
+    public Task<RevitWriteResult> CopyElementsAsync(
+        [Description("ElementIds to copy.")] long[] elementIds,
+        [Description("Translation along X (feet).")] double dx,
+        [Description("Translation along Y (feet).")] double dy,
+        [Description("Translation along Z (feet).")] double dz)
+    {
+        return RunInTransactionAsync("copy_elements", doc =>
+        {
+            var ids = new List<ElementId>();
+            foreach (var raw in elementIds ?? Array.Empty<long>())
+            {
+                var id = raw.ToElementId();
+                if (doc.GetElement(id) is null)
+                {
+                    throw new InvalidOperationException($"Element {raw} not found.");
+                }
+
+                ids.Add(id);
+            }
+
+            if (ids.Count == 0)
+            {
+                throw new InvalidOperationException("No element ids provided.");
+            }
+
+            var copied = ElementTransformUtils.CopyElements(doc, ids, new XYZ(dx, dy, dz));
+            var outIds = copied.Select(id => id.ToInt64()).ToArray();
+            return (outIds.Length, outIds, $"Copied {outIds.Length} element(s) by ({dx}, {dy}, {dz}) ft.");
+        });
+    }
+
+    public Task<RevitWriteResult> ChangeElementTypeAsync(
+        [Description("ElementIds whose type to change.")] long[] elementIds,
+        [Description("ElementId of the target ElementType.")] long typeId)
+    {
+        return RunInTransactionAsync("change_element_type", doc =>
+        {
+            if (doc.GetElement(typeId.ToElementId()) is not ElementType type)
+            {
+                throw new InvalidOperationException($"Element type {typeId} not found.");
+            }
+
+            var changed = new List<long>();
+            foreach (var raw in (elementIds ?? Array.Empty<long>()).Distinct())
+            {
+                var element = doc.GetElement(raw.ToElementId())
+                    ?? throw new InvalidOperationException($"Element {raw} not found.");
+                element.ChangeTypeId(type.Id);
+                changed.Add(raw);
+            }
+
+            if (changed.Count == 0)
+            {
+                throw new InvalidOperationException("No element ids provided.");
+            }
+
+            return (changed.Count, changed.ToArray(), $"Changed type to '{type.Name}' for {changed.Count} element(s).");
+        });
+    }
+
+    public Task<RevitWriteResult> OverrideElementGraphicsAsync(
+        [Description("ElementIds to override in the active view.")] long[] elementIds,
+        [Description("Red 0-255.")] int red,
+        [Description("Green 0-255.")] int green,
+        [Description("Blue 0-255.")] int blue,
+        [Description("Surface/projection transparency 0-100 (0 = opaque).")] int transparency = 0,
+        [Description("Render the elements halftone.")] bool halftone = false)
+    {
+        return RunInTransactionAsync("override_element_graphics", app =>
+        {
+            var uiDoc = app.ActiveUIDocument ?? throw new InvalidOperationException("No active Revit document.");
+            var doc = uiDoc.Document;
+            var view = uiDoc.ActiveView ?? throw new InvalidOperationException("No active Revit view.");
+            var color = new global::Autodesk.Revit.DB.Color((byte)Clamp(red, 0, 255), (byte)Clamp(green, 0, 255), (byte)Clamp(blue, 0, 255));
+            var settings = new OverrideGraphicSettings();
+            settings.SetProjectionLineColor(color);
+            settings.SetSurfaceForegroundPatternColor(color);
+            settings.SetSurfaceTransparency(Clamp(transparency, 0, 100));
+            settings.SetHalftone(halftone);
+
+            var count = 0;
+            foreach (var raw in elementIds ?? Array.Empty<long>())
+            {
+                var id = raw.ToElementId();
+                if (doc.GetElement(id) is null)
+                {
+                    continue;
+                }
+
+                view.SetElementOverrides(id, settings);
+                count++;
+            }
+
+            return (count, (long[]?)null, $"Overrode graphics for {count} element(s) in view '{view.Name}'.");
+        });
+    }
+
+    // --- Parameters --------------------------------------------------------------
+
+    public Task<RevitWriteResult> SetTypeParametersAsync(
+        [Description("ElementId of the element type to modify.")] long typeId,
+        [Description("Name/value parameter assignments to apply to the type.")] RevitParameterAssignment[] parameters)
+    {
+        return RunInTransactionAsync("set_type_parameters", doc =>
+        {
+            var type = doc.GetElement(typeId.ToElementId())
+                ?? throw new InvalidOperationException($"Type {typeId} not found.");
+            var assignments = parameters ?? Array.Empty<RevitParameterAssignment>();
+            if (assignments.Length == 0)
+            {
+                throw new InvalidOperationException("No parameter assignments provided.");
+            }
+
+            var updated = new List<string>();
+            foreach (var assignment in assignments)
+            {
+                var parameter = type.LookupParameter(assignment.Name)
+                    ?? throw new InvalidOperationException($"Parameter '{assignment.Name}' not found on type {typeId}.");
+
+                if (parameter.IsReadOnly)
+                {
+                    throw new InvalidOperationException($"Parameter '{assignment.Name}' is read-only on type {typeId}.");
+                }
+
+                SetParameter(parameter, assignment.Value);
+                updated.Add(assignment.Name);
+            }
+
+            return (updated.Count, (long[]?)null, $"Set {updated.Count} type parameter(s) on type {typeId}: {string.Join(", ", updated)}.");
+        });
+    }
+
+    public Task<RevitWriteResult> BulkModifyParameterValuesAsync(
+        [Description("ElementIds to modify.")] long[] elementIds,
+        [Description("Name of the parameter to modify on each element.")] string parameterName,
+        [Description("Operation: set | prefix | suffix | find_replace | clear.")] string operation = "set",
+        [Description("Value for set/prefix/suffix operations.")] string? value = null,
+        [Description("Substring to find (find_replace only).")] string? findText = null,
+        [Description("Replacement text (find_replace only).")] string? replaceText = null,
+        [Description("Only modify elements whose parameter is currently empty (set/prefix/suffix).")] bool onlyEmpty = false)
+    {
+        return RunInTransactionAsync("bulk_modify_parameter_values", doc =>
+        {
+            if (string.IsNullOrWhiteSpace(parameterName))
+            {
+                throw new InvalidOperationException("parameterName is required.");
+            }
+
+            var op = (operation ?? "set").Trim().ToLowerInvariant();
+            var ids = (elementIds ?? Array.Empty<long>()).Distinct().ToArray();
+            if (ids.Length == 0)
+            {
+                throw new InvalidOperationException("No element ids provided.");
+            }
+
+            var changed = new List<long>();
+            var skipped = 0;
+            foreach (var raw in ids)
+            {
+                var element = doc.GetElement(raw.ToElementId());
+                var parameter = element?.LookupParameter(parameterName);
+                if (parameter is null || parameter.IsReadOnly)
+                {
+                    skipped++;
+                    continue;
+                }
+
+                var current = parameter.AsValueString() ?? parameter.AsString() ?? string.Empty;
+                string next;
+                switch (op)
+                {
+                    case "set":
+                        if (onlyEmpty && current.Length != 0)
+                        {
+                            skipped++;
+                            continue;
+                        }
+
+                        next = value ?? string.Empty;
+                        break;
+                    case "prefix":
+                        if (onlyEmpty && current.Length != 0)
+                        {
+                            skipped++;
+                            continue;
+                        }
+
+                        next = (value ?? string.Empty) + current;
+                        break;
+                    case "suffix":
+                        if (onlyEmpty && current.Length != 0)
+                        {
+                            skipped++;
+                            continue;
+                        }
+
+                        next = current + (value ?? string.Empty);
+                        break;
+                    case "find_replace":
+                        if (string.IsNullOrEmpty(findText) || !current.Contains(findText))
+                        {
+                            skipped++;
+                            continue;
+                        }
+
+                        next = current.Replace(findText, replaceText ?? string.Empty);
+                        break;
+                    case "clear":
+                        next = string.Empty;
+                        break;
+                    default:
+                        throw new InvalidOperationException("Unknown operation '" + operation + "'.");
+                }
+
+                SetParameter(parameter, next);
+                changed.Add(raw);
+            }
+
+            return (changed.Count, changed.ToArray(), $"Bulk '{op}' on '{parameterName}': changed {changed.Count}, skipped {skipped}.");
+        });
+    }
+
+    // --- Graphics & materials ----------------------------------------------------
+
+    public Task<RevitWriteResult> ColorElementAsync(
+        [Description("ElementId to color in the active view.")] long elementId,
+        [Description("Red 0-255.")] int red,
+        [Description("Green 0-255.")] int green,
+        [Description("Blue 0-255.")] int blue)
+    {
+        return RunInTransactionAsync("color_element", app =>
+        {
+            var uiDoc = app.ActiveUIDocument ?? throw new InvalidOperationException("No active Revit document.");
+            var doc = uiDoc.Document;
+            var view = uiDoc.ActiveView ?? throw new InvalidOperationException("No active Revit view.");
+            var id = elementId.ToElementId();
+            if (doc.GetElement(id) is null)
+            {
+                throw new InvalidOperationException($"Element {elementId} not found.");
+            }
+
+            var color = new global::Autodesk.Revit.DB.Color((byte)Clamp(red, 0, 255), (byte)Clamp(green, 0, 255), (byte)Clamp(blue, 0, 255));
+            var settings = new OverrideGraphicSettings();
+            settings.SetProjectionLineColor(color);
+            settings.SetSurfaceForegroundPatternColor(color);
+            view.SetElementOverrides(id, settings);
+            return (1, (long[]?)null, $"Colored element {elementId} in view '{view.Name}'.");
+        });
+    }
+
+    public Task<RevitWriteResult> CreateOrGetMaterialAsync(
+        [Description("Material name to find (case-insensitive) or create.")] string name,
+        [Description("Optional material class to set when creating (e.g. 'Concrete').")] string? materialClass = null)
+    {
+        return RunInTransactionAsync("create_or_get_material", doc =>
+        {
+            if (string.IsNullOrWhiteSpace(name))
+            {
+                throw new InvalidOperationException("Material name is required.");
+            }
+
+            var existing = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>()
+                .FirstOrDefault(material => material.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (existing is not null)
+            {
+                return (0, new[] { existing.Id.ToInt64() }, $"Reused existing material '{existing.Name}' ({existing.Id.ToInt64()}).");
+            }
+
+            var id = Material.Create(doc, name);
+            if (!string.IsNullOrWhiteSpace(materialClass) && doc.GetElement(id) is Material created)
+            {
+                created.MaterialClass = materialClass;
+            }
+
+            return (1, new[] { id.ToInt64() }, $"Created material '{name}' ({id.ToInt64()}).");
+        });
+    }
+
+    // --- Helpers -----------------------------------------------------------------
+
+    private static void SetParameter(Parameter parameter, string value)
+    {
+        switch (parameter.StorageType)
+        {
+            case StorageType.String:
+                parameter.Set(value);
+                return;
+            case StorageType.Integer:
+                parameter.Set(int.Parse(value, CultureInfo.InvariantCulture));
+                return;
+            case StorageType.Double:
+                parameter.Set(double.Parse(value, CultureInfo.InvariantCulture));
+                return;
+            case StorageType.ElementId:
+                parameter.Set(long.Parse(value, CultureInfo.InvariantCulture).ToElementId());
+                return;
+            default:
+                throw new InvalidOperationException($"Parameter storage type '{parameter.StorageType}' is not settable.");
+        }
+    }
+
+    private static int Clamp(int value, int min, int max) => Math.Max(min, Math.Min(max, value));
+
+    private Task<RevitWriteResult> RunInTransactionAsync(
+        string toolName,
+        Func<Document, (int AffectedCount, long[]? CreatedIds, string Summary)> mutate)
+    {
+        return RunInTransactionAsync(toolName, app =>
+        {
+            var doc = app.ActiveUIDocument?.Document ?? throw new InvalidOperationException("No active Revit document.");
+            return mutate(doc);
+        });
+    }
+
+    private Task<RevitWriteResult> RunInTransactionAsync(
+        string toolName,
+        Func<UIApplication, (int AffectedCount, long[]? CreatedIds, string Summary)> mutate)
+    {
+        return _executor.RunOnRevitAsync(app =>
+        {
+            var uiDoc = app.ActiveUIDocument ?? throw new InvalidOperationException("No active Revit document.");
+            using var tx = new Transaction(uiDoc.Document, toolName);
+            tx.Start();
+            try
+            {
+                var (affectedCount, createdIds, summary) = mutate(app);
+                tx.Commit();
+                _log.Debug($"[Tool.{toolName}] committed; affected={affectedCount}.");
+                return new RevitWriteResult(true, affectedCount, summary, createdIds);
+            }
+            catch (Exception ex)
+            {
+                if (tx.GetStatus() == TransactionStatus.Started)
+                {
+                    tx.RollBack();
+                }
+
+                _log.Error($"[Tool.{toolName}] rolled back.", ex);
+                return new RevitWriteResult(false, 0, ex.Message, null);
+            }
+        }, default);
+    }
+}

@@ -1,0 +1,3 @@
+namespace ZalsaNia.Revit.ToolModel;
+
+public sealed record RevitLinkInfo(long Id, string Name, string Status);
