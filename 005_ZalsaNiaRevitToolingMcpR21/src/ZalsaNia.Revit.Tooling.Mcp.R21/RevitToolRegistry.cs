@@ -34,10 +34,10 @@ public sealed class RevitToolRegistry : IRevitToolRegistry
         _tools =
         [
             ZalsaNia.Revit.Tooling.Read.RevitViewTools.GetCurrentViewInfo(RevitToolCapabilities.ReadOnly),
-            RevitReadTools.GetCurrentViewElements(RevitToolCapabilities.ReadOnly),
-            RevitReadTools.GetSelectedElements(RevitToolCapabilities.ReadOnly),
-            RevitReadTools.GetAvailableFamilyTypes(RevitToolCapabilities.ReadOnly),
-            RevitReadTools.ListCategories(RevitToolCapabilities.ReadOnly),
+            ZalsaNia.Revit.Tooling.Read.RevitReadTools.GetCurrentViewElements(RevitToolCapabilities.ReadOnly),
+            ZalsaNia.Revit.Tooling.Read.RevitReadTools.GetSelectedElements(RevitToolCapabilities.ReadOnly),
+            ZalsaNia.Revit.Tooling.Read.RevitReadTools.GetAvailableFamilyTypes(RevitToolCapabilities.ReadOnly),
+            ZalsaNia.Revit.Tooling.Read.RevitReadTools.ListCategories(RevitToolCapabilities.ReadOnly),
             RevitModelContextTool.GetModelContext(RevitToolCapabilities.ReadOnly),
             RevitSystemTypeTools.GetSystemTypes(RevitToolCapabilities.ReadOnly),
             RevitDocumentTools.CheckFileExists(RevitToolCapabilities.ReadOnly),

@@ -57,7 +57,7 @@ namespace ZalsaNia.Revit.Tooling.Structure
 
             try
             {
-                var result = await context.Executor.RunAsync(
+                var result = await RevitTransactionRunner.RunAsync(context.Executor,
                     context.Log,
                     context.ToolName,
                     "Fabrikam MCP: Create structural framing system",

@@ -92,10 +92,10 @@ public static class RevitToolSchemas
             new SchemaProperty(propertyName, String(description, values), required)
         }));
 
-    public static string FromParameters(IReadOnlyList<SchemaProperty> properties) =>
+    public static string FromParameters(params IReadOnlyList<SchemaProperty> properties) =>
         Newtonsoft.Json.JsonConvert.SerializeObject(CreateObject(properties));
 
-    internal static JObject CreateObject(IReadOnlyList<SchemaProperty> properties)
+    internal static JObject CreateObject(params IReadOnlyList<SchemaProperty> properties)
     {
         var objectProperties = new JObject();
         var required = new JArray();
@@ -123,7 +123,7 @@ public static class RevitToolSchemas
 
     public sealed record SchemaProperty(string Name, JObject Schema, bool Required);
 
-    public static JObject String(string description, IReadOnlyCollection<string>? values = null)
+    public static JObject String(string description, params IReadOnlyCollection<string>? values)
     {
         var result = new JObject
         {

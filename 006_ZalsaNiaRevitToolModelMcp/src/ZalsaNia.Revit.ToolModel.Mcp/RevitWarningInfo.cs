@@ -1,0 +1,3 @@
+namespace ZalsaNia.Revit.ToolModel;
+
+public sealed record RevitWarningInfo(string Description, long[] ElementIds);

@@ -1,0 +1,3 @@
+namespace ZalsaNia.Revit.ToolModel;
+
+public sealed record RevitWriteResult(bool Success, int AffectedCount, string Message, long[]? ElementIds = null);
