@@ -278,7 +278,6 @@ public sealed class RevitDynamicCodeExecutionService
         int headerLines)
     {
         var lines = diagnostics
-            .Where(diagnostic => diagnostic.Severity != DynamicCompileSeverity.Error)
             .Select(diagnostic =>
             {
                 var line = diagnostic.Line is null
@@ -331,6 +330,7 @@ public sealed class RevitDynamicCodeExecutionService
         "System.Runtime",
         "System.Runtime.Extensions",
         "System.Collections",
+        "System.Console",
         "System.Collections.NonGeneric",
         "System.Linq",
         "System.Text.RegularExpressions",

@@ -43,6 +43,8 @@ namespace Autodesk.Revit.DB
         OST_Parking = -2001180,
         OST_StructuralFoundation = -2001300,
         OST_StructuralFraming = -2001320,
+        OST_StructuralFramingSystem = -2001327,
+        OST_SWallRectOpening = -2000999,
         OST_StructuralColumns = -2001330,
         OST_Areas = -2003200,
         OST_MEPSpaces = -2003600,
@@ -100,6 +102,8 @@ namespace Autodesk.Revit.DB
                 [BuiltInCategory.OST_Parking] = ("Parking", CategoryType.Model),
                 [BuiltInCategory.OST_StructuralFoundation] = ("Structural Foundations", CategoryType.Model),
                 [BuiltInCategory.OST_StructuralFraming] = ("Structural Framing", CategoryType.Model),
+                [BuiltInCategory.OST_StructuralFramingSystem] = ("Structural Beam Systems", CategoryType.Model),
+                [BuiltInCategory.OST_SWallRectOpening] = ("Rectangular Straight Wall Opening", CategoryType.Model),
                 [BuiltInCategory.OST_StructuralColumns] = ("Structural Columns", CategoryType.Model),
                 [BuiltInCategory.OST_Areas] = ("Areas", CategoryType.Model),
                 [BuiltInCategory.OST_MEPSpaces] = ("Spaces", CategoryType.Model),
@@ -166,8 +170,6 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public Category? get_Item(BuiltInCategory builtIn) => _items.TryGetValue(builtIn, out var category) ? category : null;
         public Category? get_Item(string name) => _items.Values.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
-        public Category? this[string name] => get_Item(name);
-        public Category? this[BuiltInCategory builtIn] => get_Item(builtIn);
         public IEnumerator<Category> GetEnumerator() => _items.Values.OrderBy(c => c.Name, StringComparer.Ordinal).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -67,10 +67,11 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; internal set; }
-        public bool IsShared => false;
+        public bool IsShared => Definition is ExternalDefinition;
         public ElementId Id => Definition is InternalDefinition d && d.BuiltInParameter != BuiltInParameter.INVALID
             ? new ElementId(d.BuiltInParameter) : new ElementId(-(Math.Abs((long)Definition.Name.GetHashCode()) % 1000000 + 2000000));
         internal object? RawValue => _computed != null ? _computed() : _value;
+        internal bool IsComputed => _computed != null;
         public bool HasValue => RawValue != null && !(RawValue is string s && s.Length == 0);
 
         public string? AsString() => StorageType == StorageType.String ? (string?)RawValue : null;
@@ -205,6 +206,23 @@ namespace Autodesk.Revit.DB
         };
 
         internal virtual void ResetAfterClone() { ParameterList = new List<Parameter>(); }
+        internal virtual bool DependsOn(ElementId id) => OwnerViewId == id;
+        public bool CanBeHidden(View view) => view.CanHide(this);
+
+        /// <summary>Copies this element (stored parameter values too) into the document under a new id.</summary>
+        internal Element CloneAsNew()
+        {
+            var copy = (Element)MemberwiseClone();
+            copy.Id = ElementId.InvalidElementId;
+            copy.ResetAfterClone();
+            foreach (var p in ParameterList.Where(p => !p.IsComputed))
+                copy.AddParameter(p.Definition.Name, p.StorageType, p.RawValue, p.Definition is InternalDefinition d ? d.BuiltInParameter : BuiltInParameter.INVALID, p.IsReadOnly, null, p.Definition.GetDataType().TypeId);
+            return Document.AddElement(copy);
+        }
+
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => Geometry.GeometryBuilder.MaterialQuantities(this).Select(q => q.Material).Distinct().ToList();
+        public double GetMaterialArea(ElementId materialId, bool usePaintMaterial) => Geometry.GeometryBuilder.MaterialQuantities(this).Where(q => q.Material == materialId).Select(q => q.Area).DefaultIfEmpty().Max();
+        public double GetMaterialVolume(ElementId materialId) => Geometry.GeometryBuilder.MaterialQuantities(this).Where(q => q.Material == materialId).Sum(q => q.Volume);
     }
 
     public class ElementType : Element

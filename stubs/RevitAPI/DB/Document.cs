@@ -28,7 +28,12 @@ namespace Autodesk.Revit.DB
         public string Title { get; internal set; }
         public string PathName { get; internal set; }
         public bool IsFamilyDocument { get; }
-        public bool IsWorkshared { get; internal set; }
+        private bool _isWorkshared;
+        public bool IsWorkshared
+        {
+            get => _isWorkshared;
+            internal set { _isWorkshared = value; foreach (var element in Elements) Workset.Assign(element); }
+        }
         public bool IsModifiable => _undo != null;
         public bool IsReadOnly => false;
         public Settings Settings { get; }
@@ -50,10 +55,12 @@ namespace Autodesk.Revit.DB
         /// <summary>Adds an element. Inside a transaction the addition is undone on rollback.</summary>
         internal T AddElement<T>(T element) where T : Element
         {
+            Record(() => _elements.Remove(element.Id.Value));
             if (element.Id == ElementId.InvalidElementId) element.Id = new ElementId(_nextId++);
             else _nextId = Math.Max(_nextId, element.Id.Value + 1);
             _elements[element.Id.Value] = element;
-            Record(() => _elements.Remove(element.Id.Value));
+            Workset.Assign(element);
+            ParameterBindings.Apply(element);
             return element;
         }
 
@@ -124,6 +131,12 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
 
+        public Autodesk.Revit.DB.Architecture.Room? GetRoomAtPoint(XYZ point) => Autodesk.Revit.DB.Architecture.Room.At(this, point);
+
+        /// <summary>Loads a family (.rfa) file: a stand-in model file with "isFamily": true.</summary>
+        public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family) =>
+            ModelFile.LoadFamily(this, filename, familyLoadOptions, out family);
+
         public IList<FailureMessage> GetWarnings() => Warnings.ToList();
 
         public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().FirstOrDefault() ?? AddProjectInfo();
@@ -146,7 +159,8 @@ namespace Autodesk.Revit.DB
             finally { Loading = wasLoading; }
         }
 
-        public BindingMap ParameterBindings { get; } = new BindingMap();
+        public BindingMap ParameterBindings => _bindings ??= new BindingMap(this);
+        private BindingMap? _bindings;
 
         public bool Close(bool saveModified) => Application.CloseDocument(this);
 

@@ -61,7 +61,7 @@ namespace ZalsaNia.Revit.Tooling.Architecture
             var parameters = RevitToolSchemas.FromParameters(new RevitToolSchemas.SchemaProperty(
                 "levels",
                 RevitToolSchemas.ArrayOf(LevelRequestSchema()),
-                required: true));
+                Required: true));
 
             return new RevitToolDefinition(
                 "create_levels",
@@ -80,7 +80,7 @@ namespace ZalsaNia.Revit.Tooling.Architecture
             var parameters = RevitToolSchemas.FromParameters(new RevitToolSchemas.SchemaProperty(
                 "rooms",
                 RevitToolSchemas.ArrayOf(RoomRequestSchema()),
-                required: true));
+                Required: true));
 
             return new RevitToolDefinition(
                 "create_rooms",
