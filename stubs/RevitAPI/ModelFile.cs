@@ -10,7 +10,7 @@
 //   "materials": [ { "name": "Brick", "materialClass": "Masonry" } ],
 //   "wallTypes" | "floorTypes" | "roofTypes" | "ceilingTypes": [ { "name": "...", "function": "Exterior",
 //       "layers": [ { "function": "Structure", "material": "Concrete", "width": 0.5 } ] } ],
-//   "families": [ { "name": "Door", "category": "OST_Doors", "types": [ { "name": "...", "parameters": { "Width": 3 } } ] } ],
+//   "families": [ { "name": "Door", "category": "OST_Doors", "inPlace": false, "types": [ { "name": "...", "parameters": { "Width": 3 } } ] } ],
 //   "elements": [ { "id": "w1", "class": "Wall|Floor|Ceiling|Roof|FamilyInstance|Room|Grid|ModelLine|RoomSeparationLine|Opening|Pipe",
 //       "name": "...", "family": "...", "type": "...", "level": "Level 1", "points": [[x, y, z], ...], "height": 10,
 //       "host": "w1", "parameters": { "Comments": "..." } } ],
@@ -50,10 +50,12 @@ namespace Autodesk.Revit.ApplicationServices
         {
             family = null!;
             if (!File.Exists(path)) return false;
-            var json = JObject.Parse(File.ReadAllText(path));
+            var text = File.ReadAllText(path);
+            var json = JObject.Parse(text);
             if ((bool?)json["isFamily"] != true) throw new Autodesk.Revit.Exceptions.ArgumentException($"'{Path.GetFileName(path)}' is not a family file.");
             var name = Path.GetFileNameWithoutExtension(path);
             var existing = doc.Elements.OfType<Family>().FirstOrDefault(f => f.Name == name);
+            if (existing != null && existing.Source == text) return false; // the same family again: nothing to load
             var overwrite = false;
             if (existing != null && !options.OnFamilyFound(doc.Elements.OfType<FamilyInstance>().Any(i => i.Symbol?.Family == existing), out overwrite))
                 return false;
@@ -64,6 +66,7 @@ namespace Autodesk.Revit.ApplicationServices
                 if (symbol == null) AddSymbol(doc, loaded, (string)type["name"]!, type["parameters"] as JObject);
                 else if (overwrite) SetParameters(symbol, type["parameters"] as JObject);
             }
+            loaded.Source = text;
             family = loaded;
             return true;
         }
@@ -91,6 +94,7 @@ namespace Autodesk.Revit.ApplicationServices
             level1.Name = "Level 1";
             level2.Name = "Level 2";
             ViewFamilyType.EnsureDefaults(doc);
+            doc.AddElement(new Phase(doc, "New Construction"));
             foreach (var (name, cls) in new[] { ("Concrete", "Concrete"), ("Brick", "Masonry"), ("Insulation", "Insulation"), ("Gypsum Board", "Gypsum"), ("Wood", "Wood"), ("Glass", "Glass") })
                 Material(doc, name, cls);
             Layer[] L(params (string Function, string Material, double Width)[] layers) => layers.Select(l => new Layer(l.Function, l.Material, l.Width)).ToArray();
@@ -148,6 +152,7 @@ namespace Autodesk.Revit.ApplicationServices
             foreach (var f in Items(json["families"]))
             {
                 var family = doc.Elements.OfType<Family>().FirstOrDefault(x => x.Name == (string?)f["name"]) ?? AddFamily(doc, (string)f["name"]!, Category(f["category"]));
+                family.IsInPlace = (bool?)f["inPlace"] ?? family.IsInPlace;
                 foreach (var t in Items(f["types"]))
                     if (!doc.Elements.OfType<FamilySymbol>().Any(s => s.Family == family && s.Name == (string?)t["name"]))
                         AddSymbol(doc, family, (string)t["name"]!, t["parameters"] as JObject);
@@ -285,6 +290,7 @@ namespace Autodesk.Revit.ApplicationServices
             {
                 ["name"] = f.Name,
                 ["category"] = f.FamilyCategoryValue.ToString(),
+                ["inPlace"] = f.IsInPlace,
                 ["types"] = new JArray(doc.Elements.OfType<FamilySymbol>().Where(s => s.Family == f).Select(s => new JObject { ["name"] = s.Name, ["parameters"] = StoredParameters(s) })),
             }));
             var elements = new JArray();

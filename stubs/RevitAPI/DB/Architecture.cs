@@ -39,8 +39,8 @@ namespace Autodesk.Revit.DB.Architecture
             AddParameter("Number", StorageType.String, string.Empty, BuiltInParameter.ROOM_NUMBER);
             AddParameter("Comments", StorageType.String, string.Empty, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
             AddParameter("Department", StorageType.String, string.Empty, BuiltInParameter.ROOM_DEPARTMENT);
-            AddParameter("Floor Finish", StorageType.String, string.Empty, BuiltInParameter.ROOM_FINISH_FLOOR);
-            AddParameter("Ceiling Finish", StorageType.String, string.Empty, BuiltInParameter.ROOM_FINISH_CEILING);
+            AddParameter("Occupancy", StorageType.String, string.Empty, BuiltInParameter.ROOM_OCCUPANCY);
+            AddParameter("Phase", StorageType.ElementId, Document.Elements.OfType<Phase>().LastOrDefault()?.Id ?? ElementId.InvalidElementId, BuiltInParameter.ROOM_PHASE, isReadOnly: true);
             AddParameter("Upper Limit", StorageType.ElementId, upperLevel, BuiltInParameter.ROOM_UPPER_LEVEL);
             AddParameter("Limit Offset", StorageType.Double, 10.0, BuiltInParameter.ROOM_UPPER_OFFSET);
             AddParameter("Base Offset", StorageType.Double, 0.0, BuiltInParameter.ROOM_LOWER_OFFSET);
@@ -139,5 +139,13 @@ namespace Autodesk.Revit.DB.Architecture
         }
 
         void IPlaced.Apply(Func<XYZ, XYZ> map) => _location?.Apply(map);
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public class Phase : Element
+    {
+        internal Phase(Document document, string name) : base(document) { Name = name; }
     }
 }

@@ -4,7 +4,7 @@ using System.Collections;
 
 namespace Autodesk.Revit.DB
 {
-    public enum BuiltInCategory : long
+    public enum BuiltInCategory : int
     {
         INVALID = -1,
         OST_Walls = -2000011,

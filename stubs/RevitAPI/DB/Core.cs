@@ -96,8 +96,8 @@ namespace Autodesk.Revit.DB
         }
 
         public bool Set(string value) => StorageType == StorageType.String && Assign(value);
-        public bool Set(int value) => StorageType == StorageType.Integer && Assign(value);
-        public bool Set(double value) => (StorageType == StorageType.Double && Assign(value)) || (StorageType == StorageType.Integer && Assign((int)value));
+        public bool Set(int value) => StorageType == StorageType.Integer && Workset.Accepts(this, value) && Assign(value);
+        public bool Set(double value) => (StorageType == StorageType.Double && Assign(value)) || (StorageType == StorageType.Integer && Set((int)value));
         public bool Set(ElementId value) => StorageType == StorageType.ElementId && Assign(value);
 
         public bool SetValueString(string text)
@@ -172,6 +172,10 @@ namespace Autodesk.Revit.DB
 
         public virtual ElementId ChangeTypeId(ElementId typeId)
         {
+            // Only a type of the same kind and category as the current one fits the element.
+            if (Document.GetElement(typeId) is not ElementType type || Document.GetElement(_typeId) is not ElementType current
+                || type.GetType() != current.GetType() || type.CategoryValue != current.CategoryValue)
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"Type {typeId} is not a valid type for element {Id}.");
             var old = _typeId;
             Document.Record(() => _typeId = old);
             _typeId = typeId;
@@ -235,7 +239,7 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException($"The name '{name}' is already in use.");
             var copy = (ElementType)MemberwiseClone();
             copy.ResetAfterClone();
-            foreach (var parameter in ParameterList)
+            foreach (var parameter in ParameterList.Where(p => !p.IsComputed))
                 copy.AddParameter(parameter.Definition.Name, parameter.StorageType, parameter.RawValue,
                     parameter.Definition is InternalDefinition d ? d.BuiltInParameter : BuiltInParameter.INVALID, parameter.IsReadOnly, null, parameter.Definition.GetDataType().TypeId);
             copy.Id = ElementId.InvalidElementId;

@@ -137,7 +137,8 @@ namespace Autodesk.Revit.DB
         public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family) =>
             ModelFile.LoadFamily(this, filename, familyLoadOptions, out family);
 
-        public IList<FailureMessage> GetWarnings() => Warnings.ToList();
+        /// <summary>A warning lasts while every element it names is still in the document.</summary>
+        public IList<FailureMessage> GetWarnings() => Warnings.Where(w => w.FailingElements.All(id => GetElement(id) != null)).ToList();
 
         public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().FirstOrDefault() ?? AddProjectInfo();
 

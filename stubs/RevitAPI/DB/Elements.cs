@@ -45,7 +45,10 @@ namespace Autodesk.Revit.DB
             CategoryValue = category;
             FamilyName = familyName;
             _structure = structure;
+            Init();
         }
+        private void Init() => AddParameter("Width", StorageType.Double, null, computed: () => Thickness);
+        internal override void ResetAfterClone() { base.ResetAfterClone(); Init(); }
         public CompoundStructure? GetCompoundStructure() => _structure == null ? null : new CompoundStructure(_structure.GetLayers());
         public void SetCompoundStructure(CompoundStructure structure)
         {
@@ -276,6 +279,7 @@ namespace Autodesk.Revit.DB
         {
             AddInstanceParameters();
             AddParameter("Base Offset From Level", StorageType.Double, offset, BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM);
+            AddParameter("Slope", StorageType.Double, 0.0, BuiltInParameter.ROOF_SLOPE, dataType: "autodesk.spec.aec:slope-2.0.0");
             AddParameter("Area", StorageType.Double, null, BuiltInParameter.HOST_AREA_COMPUTED, computed: () => LayerArea, dataType: "autodesk.spec.aec:area-2.0.0");
             AddParameter("Volume", StorageType.Double, null, BuiltInParameter.HOST_VOLUME_COMPUTED, computed: () => LayerArea * Thickness, dataType: "autodesk.spec.aec:volume-2.0.0");
         }

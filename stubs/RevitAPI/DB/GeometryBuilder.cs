@@ -24,6 +24,7 @@ namespace Autodesk.Revit.DB.Geometry
                 var curve = element switch { Grid g => g.Curve, _ => (element.Location as LocationCurve)?.Curve };
                 if (curve != null) points.AddRange(new[] { curve.GetEndPoint(0), curve.GetEndPoint(1) });
                 else if (element.Location is LocationPoint lp) points.Add(lp.Point);
+                else if (element is IndependentTag tag) points.Add(tag.TagHeadPosition);
             }
             return points.Count == 0 ? null : new BoundingBoxXYZ(points);
         }

@@ -41,6 +41,10 @@ namespace Autodesk.Revit.DB
         internal static List<Workset> Of(Document document) =>
             Tables.GetValue(document, _ => new List<Workset> { new(0, "Workset1"), new(1, "Shared Levels and Grids") });
 
+        /// <summary>The workset parameter takes only the id of one of the document's worksets.</summary>
+        internal static bool Accepts(Parameter parameter, int value) =>
+            parameter.Definition is not InternalDefinition { BuiltInParameter: BuiltInParameter.ELEM_PARTITION_PARAM } || Of(parameter.Element.Document).Any(w => w.Id.IntegerValue == value);
+
         /// <summary>Gives a model element of a workshared document its workset parameter (levels and grids go to their shared workset).</summary>
         internal static void Assign(Element element)
         {

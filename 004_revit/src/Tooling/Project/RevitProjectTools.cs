@@ -58,7 +58,7 @@ internal sealed class RevitProjectTools
                     continue;
                 }
 
-                param.Set(worksetId);
+                if (!param.Set(worksetId)) continue;
                 assigned.Add(elementId);
             }
 

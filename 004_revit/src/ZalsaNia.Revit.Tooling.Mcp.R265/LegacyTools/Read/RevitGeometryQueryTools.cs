@@ -78,14 +78,14 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                 var typeName = type?.Name;
 
                 var area = roof.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED)?.AsDouble() ?? 0d;
-                var baseOffset = roof.get_Parameter(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM)?.AsDouble();
+                var slope = roof.get_Parameter(BuiltInParameter.ROOF_SLOPE)?.AsDouble();
                 var rawLevelId = roof.LevelId;
                 long? levelId = rawLevelId is null || rawLevelId == ElementId.InvalidElementId
                     ? null
                     : rawLevelId.ToInt64();
 
                 this._log.Debug($"[Tool.get_roof_properties] id={roofId}, area={area}.");
-                return new RevitRoofProperties(roof.Id.ToInt64(), typeName, area, baseOffset, levelId);
+                return new RevitRoofProperties(roof.Id.ToInt64(), typeName, area, slope, levelId);
             });
 
         public Task<RevitRoomSurfaceQuantities> GetRoomSurfaceQuantitiesAsync(
@@ -196,7 +196,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
             var element = doc.GetElement(elementId.ToElementId())
                 ?? throw new InvalidOperationException($"Element {elementId} not found.");
 
-            if (requireRoof && element is not RoofBase && doc.GetElement(element.GetTypeId()) is not RoofType)
+            if (requireRoof && element is not RoofBase && element is not RoofType && doc.GetElement(element.GetTypeId()) is not RoofType)
             {
                 throw new InvalidOperationException($"Element {elementId} is not a roof.");
             }

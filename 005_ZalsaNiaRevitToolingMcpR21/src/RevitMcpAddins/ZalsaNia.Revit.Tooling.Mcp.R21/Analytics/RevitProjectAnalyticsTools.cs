@@ -283,7 +283,7 @@ public static class RevitProjectAnalyticsTools
         var status = room.Location is null
             ? "unplaced"
             : room.Area <= 0 ? "notEnclosed" : "placed";
-        var departmentId = room.get_Parameter(BuiltInParameter.ROOM_DEPARTMENT)?.AsElementId();
+        var phaseId = room.get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsElementId();
         return new RevitRoomData(
             room.Id.ToInt64(),
             room.UniqueId,
@@ -294,12 +294,12 @@ public static class RevitProjectAnalyticsTools
             ReadRoomMetric(() => room.Volume),
             room.Perimeter,
             room.UnboundedHeight,
-            room.get_Parameter(BuiltInParameter.ROOM_FINISH_FLOOR)?.AsString(),
-            room.get_Parameter(BuiltInParameter.ROOM_FINISH_CEILING)?.AsString(),
-            departmentId is null || departmentId == ElementId.InvalidElementId
+            room.get_Parameter(BuiltInParameter.ROOM_DEPARTMENT)?.AsString(),
+            room.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString(),
+            phaseId is null || phaseId == ElementId.InvalidElementId
                 ? null
-                : document.GetElement(departmentId)?.Name,
-            room.get_Parameter(BuiltInParameter.ROOM_COMMENTS)?.AsString(),
+                : document.GetElement(phaseId)?.Name,
+            room.get_Parameter(BuiltInParameter.ROOM_OCCUPANCY)?.AsString(),
             status);
     }
 

@@ -240,7 +240,7 @@ internal sealed class RevitCreateTools
             throw new InvalidOperationException("Contour needs at least 2 points.");
         }
         var array = new CurveArray();
-        for (var i = 0; i < points.Length; i++)
+        for (var i = 0; i < (points.Length > 2 ? points.Length : 1); i++)
         {
             array.Append(Line.CreateBound(ToXyz(points[i]), ToXyz(points[(i + 1) % points.Length])));
         }
