@@ -465,6 +465,26 @@ public class AnalyticsBatchDocumentTests
     }
 
     [Fact]
+    public void Read_document_file_reads_a_legacy_xls_workbook()
+    {
+        using var session = new AddinSession();
+        var path = Made("i9-legacy.xls");
+        var workbook = new NPOI.HSSF.UserModel.HSSFWorkbook();
+        var sheet = workbook.CreateSheet("Doors");
+        var header = sheet.CreateRow(0);
+        header.CreateCell(0).SetCellValue("Mark");
+        header.CreateCell(1).SetCellValue("Width");
+        var row = sheet.CreateRow(1);
+        row.CreateCell(0).SetCellValue("D1");
+        row.CreateCell(1).SetCellValue(3.5);
+        using (var stream = File.Create(path)) workbook.Write(stream);
+
+        var read = session.Call("read_document_file", new { filePath = path });
+        Assert.Equal(("Doors", 2), ((string?)read["sheetName"], (int)read["rowCount"]!));
+        Assert.Equal("Mark\tWidth\nD1\t3.5", (string?)read["text"]);
+    }
+
+    [Fact]
     public void Read_document_file_picks_excel_sheets_caps_text_and_refuses_what_it_cannot_read()
     {
         using var session = new AddinSession();
