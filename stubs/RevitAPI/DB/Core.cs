@@ -121,14 +121,20 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ParameterSet : IEnumerable<Parameter>
+    /// <summary>Not Revit API: the list behind the stand-in's sets and arrays (ParameterSet, CurveArray ...).</summary>
+    public abstract class ApiArray<T> : IEnumerable<T>
     {
-        private readonly List<Parameter> _items;
-        internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public IEnumerator<Parameter> GetEnumerator() => _items.GetEnumerator();
+        internal readonly List<T> Items;
+        private protected ApiArray(IEnumerable<T>? items = null) { Items = items?.ToList() ?? new List<T>(); }
+        public int Size => Items.Count;
+        public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class ParameterSet : ApiArray<Parameter>
+    {
+        internal ParameterSet(IEnumerable<Parameter> items) : base(items) { }
+        public bool IsEmpty => Items.Count == 0;
     }
 
     public class Element
@@ -151,7 +157,7 @@ namespace Autodesk.Revit.DB
         public virtual string Name
         {
             get => _name;
-            set { var old = _name; Document.Record(() => _name = old); _name = value ?? string.Empty; }
+            set => Rename(value);
         }
         internal BuiltInCategory CategoryValue { get; set; } = BuiltInCategory.INVALID;
         public virtual Category? Category => CategoryValue == BuiltInCategory.INVALID ? null : Category.GetCategory(Document, CategoryValue);
@@ -166,6 +172,16 @@ namespace Autodesk.Revit.DB
         public bool Pinned { get; set; }
         public virtual Location? Location => null;
         public ParameterSet Parameters => new(ParameterList);
+
+        private void Rename(string value) { var old = _name; Document.Record(() => _name = old); _name = value ?? string.Empty; }
+
+        /// <summary>Names the element, refusing a name another element of kind T already has.</summary>
+        protected void SetUniqueName<T>(string value, string kind) where T : Element
+        {
+            if (Document.Elements.OfType<T>().Any(e => e != this && e.Name == value))
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"The name '{value}' is already in use by another {kind}.");
+            Rename(value);
+        }
 
         public ElementId GetTypeId() => _typeId;
         internal void SetTypeIdRaw(ElementId id) => _typeId = id;

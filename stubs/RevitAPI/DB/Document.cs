@@ -140,23 +140,21 @@ namespace Autodesk.Revit.DB
         /// <summary>A warning lasts while every element it names is still in the document.</summary>
         public IList<FailureMessage> GetWarnings() => Warnings.Where(w => w.FailingElements.All(id => GetElement(id) != null)).ToList();
 
-        public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().FirstOrDefault() ?? AddProjectInfo();
-
-        private ProjectInfo AddProjectInfo()
-        {
-            var wasLoading = Loading;
-            Loading = true;
-            try { return AddElement(new ProjectInfo(this)); }
-            finally { Loading = wasLoading; }
-        }
+        public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().FirstOrDefault() ?? AddWhileLoading(new ProjectInfo(this));
 
         public ProjectLocation ActiveProjectLocation => Elements.OfType<ProjectLocation>().FirstOrDefault() ?? AddWhileLoading(new ProjectLocation(this));
 
-        internal T AddWhileLoading<T>(T element) where T : Element
+        /// <summary>Adds an element the stand-in needs, and sets it up, outside any transaction.</summary>
+        internal T AddWhileLoading<T>(T element, Action<T>? setUp = null) where T : Element
         {
             var wasLoading = Loading;
             Loading = true;
-            try { return AddElement(element); }
+            try
+            {
+                AddElement(element);
+                setUp?.Invoke(element);
+                return element;
+            }
             finally { Loading = wasLoading; }
         }
 

@@ -319,16 +319,7 @@ namespace Autodesk.Revit.DB
             set => get_Parameter(BuiltInParameter.LEVEL_ELEV)!.Set(value);
         }
 
-        public override string Name
-        {
-            get => base.Name;
-            set
-            {
-                if (Document.Elements.OfType<Level>().Any(l => l != this && l.Name == value))
-                    throw new Autodesk.Revit.Exceptions.ArgumentException($"The name '{value}' is already in use by another level.");
-                base.Name = value;
-            }
-        }
+        public override string Name { get => base.Name; set => SetUniqueName<Level>(value, "level"); }
     }
 
     public class Grid : Element, IPlaced
@@ -347,16 +338,7 @@ namespace Autodesk.Revit.DB
             return grid;
         }
 
-        public override string Name
-        {
-            get => base.Name;
-            set
-            {
-                if (Document.Elements.OfType<Grid>().Any(g => g != this && g.Name == value))
-                    throw new Autodesk.Revit.Exceptions.ArgumentException($"The name '{value}' is already in use by another grid.");
-                base.Name = value;
-            }
-        }
+        public override string Name { get => base.Name; set => SetUniqueName<Grid>(value, "grid"); }
 
         void IPlaced.Apply(Func<XYZ, XYZ> map)
         {
@@ -392,13 +374,9 @@ namespace Autodesk.Revit.DB
         internal ModelLine(Document document, Curve curve, SketchPlane sketchPlane, BuiltInCategory category) : base(document, curve, sketchPlane, category) { }
     }
 
-    public class ModelCurveArray : IEnumerable<ModelCurve>
+    public class ModelCurveArray : ApiArray<ModelCurve>
     {
-        private readonly List<ModelCurve> _items = new();
-        public void Append(ModelCurve curve) => _items.Add(curve);
-        public int Size => _items.Count;
-        public IEnumerator<ModelCurve> GetEnumerator() => _items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Append(ModelCurve curve) => Items.Add(curve);
     }
 
     /// <summary>A rectangular wall opening between two corners (projected onto the wall).</summary>
@@ -441,16 +419,7 @@ namespace Autodesk.Revit.DB
             return material.Id;
         }
 
-        public override string Name
-        {
-            get => base.Name;
-            set
-            {
-                if (Document.Elements.OfType<Material>().Any(m => m != this && m.Name == value))
-                    throw new Autodesk.Revit.Exceptions.ArgumentException($"The name '{value}' is already in use by another material.");
-                base.Name = value;
-            }
-        }
+        public override string Name { get => base.Name; set => SetUniqueName<Material>(value, "material"); }
 
         public string MaterialClass
         {

@@ -84,12 +84,9 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class CurveArray : IEnumerable<Curve>
+    public class CurveArray : ApiArray<Curve>
     {
-        private readonly List<Curve> _curves = new();
-        public void Append(Curve curve) => _curves.Add(curve);
-        public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Append(Curve curve) => Items.Add(curve);
     }
 
     public class Plane
@@ -113,13 +110,9 @@ namespace Autodesk.Revit.DB
         internal Face? Face { get; }
     }
 
-    public class ReferenceArray : IEnumerable<Reference>
+    public class ReferenceArray : ApiArray<Reference>
     {
-        private readonly List<Reference> _items = new();
-        public void Append(Reference reference) => _items.Add(reference);
-        public int Size => _items.Count;
-        public IEnumerator<Reference> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Append(Reference reference) => Items.Add(reference);
     }
 
     public class Edge : GeometryObject
@@ -129,13 +122,9 @@ namespace Autodesk.Revit.DB
         public Curve AsCurve() => _curve;
     }
 
-    public class EdgeArray : IEnumerable<Edge>
+    public class EdgeArray : ApiArray<Edge>
     {
-        private readonly List<Edge> _items;
-        internal EdgeArray(IEnumerable<Edge> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public IEnumerator<Edge> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal EdgeArray(IEnumerable<Edge> items) : base(items) { }
     }
 
     public class Face : GeometryObject
@@ -153,13 +142,9 @@ namespace Autodesk.Revit.DB
         public XYZ FaceNormal { get; }
     }
 
-    public class FaceArray : IEnumerable<Face>
+    public class FaceArray : ApiArray<Face>
     {
-        private readonly List<Face> _items;
-        internal FaceArray(IEnumerable<Face> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public IEnumerator<Face> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal FaceArray(IEnumerable<Face> items) : base(items) { }
     }
 
     /// <summary>A solid prism: a planar polygon extruded along +Z.</summary>
@@ -205,12 +190,9 @@ namespace Autodesk.Revit.DB
         public double Volume => Geometry.GeometryBuilder.PolygonArea3D(Base) * Height;
     }
 
-    public class GeometryElement : IEnumerable<GeometryObject>
+    public class GeometryElement : ApiArray<GeometryObject>
     {
-        private readonly List<GeometryObject> _items;
-        internal GeometryElement(IEnumerable<GeometryObject> items) { _items = items.ToList(); }
-        public IEnumerator<GeometryObject> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal GeometryElement(IEnumerable<GeometryObject> items) : base(items) { }
     }
 
     public class GeometryInstance : GeometryObject

@@ -27,13 +27,7 @@ namespace Autodesk.Revit.DB
         {
             foreach (var (family, name) in new[] { (ViewFamily.FloorPlan, "Floor Plan"), (ViewFamily.CeilingPlan, "Ceiling Plan"), (ViewFamily.ThreeDimensional, "3D View") })
                 if (!document.Elements.OfType<ViewFamilyType>().Any(t => t.ViewFamily == family))
-                {
-                    var type = document.AddWhileLoading(new ViewFamilyType(document, family));
-                    var wasLoading = document.Loading;
-                    document.Loading = true;
-                    try { type.Name = name; type.FamilyName = name; }
-                    finally { document.Loading = wasLoading; }
-                }
+                    document.AddWhileLoading(new ViewFamilyType(document, family), type => { type.Name = name; type.FamilyName = name; });
             FillPatternElement.EnsureSolidFill(document);
         }
     }
@@ -297,11 +291,7 @@ namespace Autodesk.Revit.DB
         internal static void EnsureSolidFill(Document document)
         {
             if (document.Elements.OfType<FillPatternElement>().Any(p => p._pattern.IsSolidFill)) return;
-            var element = document.AddWhileLoading(new FillPatternElement(document, new FillPattern("<Solid fill>", true)));
-            var wasLoading = document.Loading;
-            document.Loading = true;
-            try { element.Name = "<Solid fill>"; }
-            finally { document.Loading = wasLoading; }
+            document.AddWhileLoading(new FillPatternElement(document, new FillPattern("<Solid fill>", true)), element => element.Name = "<Solid fill>");
         }
     }
 
