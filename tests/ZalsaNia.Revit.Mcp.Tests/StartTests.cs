@@ -120,6 +120,19 @@ public class StartTests
     }
 
     [Fact]
+    public void A_switch_of_the_active_document_in_Revit_stops_calls_for_the_old_one()
+    {
+        using var session = new AddinSession("house.json");
+        session.UIApplication.OpenAndActivateDocument(TestEnvironment.Model("i6a-chair.rfa"));
+
+        Assert.Equal("document_mismatch", (string?)session.Client.Invoke("get_active_document")["code"]);
+        var again = session.Connect();
+        var active = ((JArray)again.Handshake["documents"]!).Single(document => (bool)document["isActive"]!);
+        Assert.True((bool)active["isFamilyDocument"]!);
+        Assert.NotEqual(session.Client.DocumentInstanceId, again.DocumentInstanceId);
+    }
+
+    [Fact]
     public async Task A_second_call_with_a_running_correlation_id_is_a_duplicate()
     {
         using var session = new AddinSession();

@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (not Revit): the UI side. UIApplication holds the active
-// document; raised ExternalEvents run on the thread that calls RevitHost.Run, which plays
-// Revit's own API thread; TaskDialog answers what the host was told to answer.
+// document and raises ViewActivated when another becomes active; raised ExternalEvents run
+// on the thread that calls RevitHost.Run, which plays Revit's own API thread; TaskDialog
+// answers what the host was told to answer.
 using System.Collections.Concurrent;
 using Autodesk.Revit.DB;
 
@@ -81,6 +82,12 @@ namespace Autodesk.Revit.UI
         internal UIApplication UIApplication { get; }
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication => new(UIApplication.Application);
         public string ActiveAddInId => "ZalsaNia";
+
+        public event EventHandler<Autodesk.Revit.UI.Events.ViewActivatedEventArgs>? ViewActivated
+        {
+            add => UIApplication.ViewActivated += value;
+            remove => UIApplication.ViewActivated -= value;
+        }
     }
 
     public class UIApplication
@@ -94,14 +101,18 @@ namespace Autodesk.Revit.UI
         public UIDocument? ActiveUIDocument => _active != null && Application.Documents.Contains(_active.Document) ? _active : null;
 
         /// <summary>Opens a model file and makes it the active document.</summary>
-        public UIDocument OpenAndActivateDocument(string fileName)
-        {
-            var document = Application.OpenDocumentFile(fileName);
-            return _active = new UIDocument(document);
-        }
+        public UIDocument OpenAndActivateDocument(string fileName) => Activate(Application.OpenDocumentFile(fileName));
 
         /// <summary>Not part of the Revit API: makes a document already open the active one.</summary>
-        public UIDocument Activate(Document document) => _active = new UIDocument(document);
+        public UIDocument Activate(Document document)
+        {
+            var previous = ActiveUIDocument?.ActiveView;
+            _active = new UIDocument(document);
+            ViewActivated?.Invoke(this, new Autodesk.Revit.UI.Events.ViewActivatedEventArgs(previous, _active.ActiveView));
+            return _active;
+        }
+
+        internal event EventHandler<Autodesk.Revit.UI.Events.ViewActivatedEventArgs>? ViewActivated;
 
         /// <summary>Not part of the Revit API: the controlled application handed to OnStartup.</summary>
         public UIControlledApplication CreateControlledApplication() => new(this);
@@ -167,6 +178,21 @@ namespace Autodesk.Revit.UI
 
         /// <summary>Not part of the Revit API: the dialogs shown so far.</summary>
         public static ConcurrentBag<TaskDialog> Shown { get; } = new();
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class ViewActivatedEventArgs : EventArgs
+    {
+        internal ViewActivatedEventArgs(View? previousActiveView, View? currentActiveView)
+        {
+            PreviousActiveView = previousActiveView;
+            CurrentActiveView = currentActiveView;
+        }
+
+        public View? PreviousActiveView { get; }
+        public View? CurrentActiveView { get; }
     }
 }
 

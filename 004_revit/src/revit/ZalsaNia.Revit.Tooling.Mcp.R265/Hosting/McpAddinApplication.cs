@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Events;
 using RenvaLin.Server;
 using ZalsaNia.Mcp.LocalProtocol;
 using ZalsaNia.Revit.DynamicExecution;
@@ -58,6 +59,7 @@ namespace ZalsaNia.Revit.Tooling.Hosting
                 var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
                 _server = new McpPipeServer(catalog, RevitToolRegistry.ToolVersion, _ => Task.FromResult(_snapshot), pipeName, nonce);
                 _server.Start();
+                application.ViewActivated += OnViewActivated;
                 _discovery = new InstanceDiscovery(_revitInstanceId);
                 var discovery = _discovery;
                 executor.RunOnRevitAsync(app => TakeSnapshot(app)).ContinueWith(first =>
@@ -90,6 +92,7 @@ namespace ZalsaNia.Revit.Tooling.Hosting
 
         public Result OnShutdown(UIControlledApplication application)
         {
+            application.ViewActivated -= OnViewActivated;
             _heartbeat?.Dispose();
             _discovery?.Dispose();
             _server?.Dispose();
@@ -97,6 +100,9 @@ namespace ZalsaNia.Revit.Tooling.Hosting
             McpLogger.Info("ZalsaNia MCP add-in stopped.");
             return Result.Succeeded;
         }
+
+        // Revit reports the user's switch of the active document by activating a view, on its own thread.
+        private void OnViewActivated(object? sender, ViewActivatedEventArgs args) => _snapshot = TakeSnapshot((UIApplication)sender!);
 
         private void Heartbeat()
         {
