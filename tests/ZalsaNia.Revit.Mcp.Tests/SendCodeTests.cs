@@ -76,20 +76,42 @@ public sealed class SendCodeTests : IDisposable
     }
 
     [Fact]
-    public async Task A_cancellation_from_a_second_connection_stops_a_waiting_call()
+    public async Task A_cancellation_from_a_second_connection_or_the_same_one_stops_a_waiting_call()
     {
-        var started = Path.Combine(TestEnvironment.Root, "started-" + Guid.NewGuid().ToString("N"));
+        var other = _session.Connect();
+        var running = _session.Client.SendAsync(WaitingCall("long-call", out var started));
+        await StartedAsync(started);
+        var cancel = other.Send(CancellationRequest("long-call"));
+        Assert.True((bool)cancel["cancelled"]!);
+        AssertCancelled(await running.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        _session.Client.Write(WaitingCall("same-connection-call", out started));
+        await StartedAsync(started);
+        _session.Client.Write(CancellationRequest("same-connection-call"));
+        var answers = new[] { await _session.Client.ReadAsync().WaitAsync(TimeSpan.FromSeconds(10)), await _session.Client.ReadAsync().WaitAsync(TimeSpan.FromSeconds(10)) };
+        Assert.True((bool)answers.Single(a => (string?)a["messageType"] == "cancellation.result")["cancelled"]!);
+        AssertCancelled(answers.Single(a => (string?)a["messageType"] == "invocation.result"));
+    }
+
+    private JObject WaitingCall(string correlationId, out string started)
+    {
+        started = Path.Combine(TestEnvironment.Root, "started-" + Guid.NewGuid().ToString("N"));
         var code = $"System.IO.File.WriteAllText(@\"{started}\", \"\"); cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(20)); " +
             "cancellationToken.ThrowIfCancellationRequested(); return \"finished\";";
-        var running = _session.Client.SendAsync(_session.Client.InvocationRequest("send_code_to_revit", new { code }, correlationId: "long-call"));
+        return _session.Client.InvocationRequest("send_code_to_revit", new { code }, correlationId: correlationId);
+    }
+
+    private static async Task StartedAsync(string started)
+    {
         var watch = System.Diagnostics.Stopwatch.StartNew();
         while (!File.Exists(started) && watch.Elapsed < TimeSpan.FromSeconds(30)) await Task.Delay(50);
+    }
 
-        var other = _session.Connect();
-        var cancel = other.Send(new JObject { ["messageType"] = "cancellation.request", ["correlationId"] = "c1", ["targetCorrelationId"] = "long-call" });
-        Assert.True((bool)cancel["cancelled"]!);
+    private static JObject CancellationRequest(string target) =>
+        new() { ["messageType"] = "cancellation.request", ["correlationId"] = "cancel-" + target, ["targetCorrelationId"] = target };
 
-        var answer = await running.WaitAsync(TimeSpan.FromSeconds(10));
+    private static void AssertCancelled(JObject answer)
+    {
         var result = JObject.Parse((string)answer["resultJson"]!);
         Assert.False((bool)result["Success"]!);
         Assert.Contains("cancel", (string?)result["Error"], StringComparison.OrdinalIgnoreCase);

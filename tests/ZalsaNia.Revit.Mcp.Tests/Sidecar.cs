@@ -118,7 +118,7 @@ public sealed class PipeConnection : IDisposable
     {
         try
         {
-            _writer.WriteLine(message.ToString(Newtonsoft.Json.Formatting.None));
+            Write(message);
             var line = _reader.ReadLine();
             if (line is not null) return JObject.Parse(line);
         }
@@ -129,6 +129,12 @@ public sealed class PipeConnection : IDisposable
     }
 
     public Task<JObject> SendAsync(JObject message) => Task.Run(() => Send(message));
+
+    /// <summary>Writes one message line without waiting for its answer.</summary>
+    public void Write(JObject message) => _writer.WriteLine(message.ToString(Newtonsoft.Json.Formatting.None));
+
+    /// <summary>Reads the next answer line.</summary>
+    public Task<JObject> ReadAsync() => Task.Run(() => JObject.Parse(_reader.ReadLine()!));
 
     public JObject InvocationRequest(string tool, object? arguments = null, string? correlationId = null) => new()
     {

@@ -96,7 +96,7 @@ namespace RenvaLin.Server
                 using (var reader = new StreamReader(pipe, new UTF8Encoding(false)))
                 using (var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true })
                 {
-                    string handshakeLine = await reader.ReadLineAsync().ConfigureAwait(false);
+                    string handshakeLine = await reader.ReadLineAsync(serverCancellation).ConfigureAwait(false);
                     if (handshakeLine == null) return;
                     HandshakeRequestMessage handshake = _protocol.Deserialize<HandshakeRequestMessage>(handshakeLine);
                     bool accepted = FixedTimeEquals(handshake.HandshakeNonce, _handshakeNonce)
@@ -118,7 +118,7 @@ namespace RenvaLin.Server
                     }
                     while (!serverCancellation.IsCancellationRequested && pipe.IsConnected)
                     {
-                        string line = await reader.ReadLineAsync().ConfigureAwait(false);
+                        string line = await reader.ReadLineAsync(serverCancellation).ConfigureAwait(false);
                         if (line == null) return;
                         await HandleMessageAsync(line, handshake.McpSessionId, writer, serverCancellation).ConfigureAwait(false);
                     }
@@ -127,6 +127,10 @@ namespace RenvaLin.Server
             catch (IOException)
             {
                 McpLogger.Debug("MCP sidecar disconnected.");
+            }
+            catch (OperationCanceledException)
+            {
+                McpLogger.Debug("MCP named pipe stopped; sidecar session closed.");
             }
             catch (LocalProtocolException exc)
             {
@@ -157,7 +161,7 @@ namespace RenvaLin.Server
                     break;
                 case "invocation.request":
                     InvocationRequestMessage invocation = _protocol.Deserialize<InvocationRequestMessage>(line);
-                    await InvokeAsync(invocation, mcpSessionId, writer, serverCancellation).ConfigureAwait(false);
+                    _ = InvokeAsync(invocation, mcpSessionId, writer, serverCancellation);
                     break;
                 case "cancellation.request":
                     CancellationRequestMessage cancel = _protocol.Deserialize<CancellationRequestMessage>(line);
@@ -275,7 +279,11 @@ namespace RenvaLin.Server
 
         private Task WriteAsync(StreamWriter writer, LocalProtocolMessage message)
         {
-            return writer.WriteLineAsync(_protocol.Serialize(message));
+            lock (writer)
+            {
+                writer.WriteLine(_protocol.Serialize(message));
+            }
+            return Task.CompletedTask;
         }
 
         private static bool FixedTimeEquals(string left, string right)
