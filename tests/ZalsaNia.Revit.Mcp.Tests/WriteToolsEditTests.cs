@@ -305,7 +305,9 @@ public class WriteToolsEditTests
         using var h = new House();
         var tag = (long)Assert.Single(h.Ok("tag_rooms", new { })["ElementIds"]!)!;
 
-        Near(h.Centre(h.Room), h.Centre(tag));
+        var (centre, box) = (h.Centre(h.Room), h.Box(h.Room));
+        Near(new[] { centre[0], centre[1], box[2] }, h.Centre(tag));
+        Assert.Equal("Room Tags", (string?)h.S.Call("get_elements").Single(e => (long)e["Id"]! == tag)["Category"]);
         Assert.Equal(0, (int)h.Ok("tag_rooms", new { roomIds = new[] { 999L } })["AffectedCount"]!);
     }
 

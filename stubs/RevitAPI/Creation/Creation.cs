@@ -75,6 +75,14 @@ namespace Autodesk.Revit.Creation
             return Room.Create(_document, level, point);
         }
 
+        public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
+        {
+            if (_document.GetElement(roomId.HostElementId) is not Room room) throw new RevitArgumentException("The element is not a room.");
+            if (_document.GetElement(viewId) is not View view || view.ViewType is ViewType.Schedule or ViewType.DrawingSheet)
+                throw new RevitArgumentException("The view cannot hold room tags.");
+            return _document.AddElement(new RoomTag(_document, view.Id, room, new XYZ(point.U, point.V, room.Level?.Elevation ?? 0)));
+        }
+
         public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
         {
             if (Math.Abs(pntEnd.Z - pntStart.Z) < 1e-6 || new XYZ(pntEnd.X - pntStart.X, pntEnd.Y - pntStart.Y, 0).GetLength() < 1e-6)

@@ -1,7 +1,7 @@
 // Stand-in for the Revit API (not Revit): rooms. A room's boundary is found each time from the
 // walls and room separation lines of its level: the nearest one hit going +X, -X, +Y and -Y
 // from the room's point bounds it (so rooms are taken as rectangles); if one is missing the
-// room is not enclosed and its area is 0.
+// room is not enclosed and its area is 0. A room tag sits in its view at the room's level.
 namespace Autodesk.Revit.DB.Architecture
 {
     public class SpatialElementBoundaryOptions { }
@@ -139,6 +139,21 @@ namespace Autodesk.Revit.DB.Architecture
         }
 
         void IPlaced.Apply(Func<XYZ, XYZ> map) => _location?.Apply(map);
+    }
+
+    public class RoomTag : Element
+    {
+        internal RoomTag(Document document, ElementId viewId, Room room, XYZ head) : base(document)
+        {
+            CategoryValue = BuiltInCategory.OST_RoomTags;
+            OwnerViewId = viewId;
+            TaggedLocalRoomId = room.Id;
+            TagHeadPosition = head;
+        }
+
+        public ElementId TaggedLocalRoomId { get; }
+        public XYZ TagHeadPosition { get; }
+        internal override bool DependsOn(ElementId id) => id == TaggedLocalRoomId || id == OwnerViewId;
     }
 }
 

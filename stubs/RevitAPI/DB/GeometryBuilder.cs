@@ -25,6 +25,7 @@ namespace Autodesk.Revit.DB.Geometry
                 if (curve != null) points.AddRange(new[] { curve.GetEndPoint(0), curve.GetEndPoint(1) });
                 else if (element.Location is LocationPoint lp) points.Add(lp.Point);
                 else if (element is IndependentTag tag) points.Add(tag.TagHeadPosition);
+                else if (element is RoomTag roomTag) points.Add(roomTag.TagHeadPosition);
             }
             return points.Count == 0 ? null : new BoundingBoxXYZ(points);
         }

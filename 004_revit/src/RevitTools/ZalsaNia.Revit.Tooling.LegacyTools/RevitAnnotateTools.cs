@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using ZalsaNia.Revit.Contracts;
 using ZalsaNia.Revit.ToolModel;
@@ -46,8 +47,7 @@ internal sealed class RevitAnnotateTools
         {
             var room = doc.GetElement(RevitElementIdExtensions.ToElementId(roomId))
                 ?? throw new InvalidOperationException($"Room {roomId} not found.");
-            var tag = IndependentTag.Create(doc, view.Id, new Reference(room), false,
-                TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, new XYZ(x, y, 0));
+            var tag = doc.Create.NewRoomTag(new LinkElementId(room.Id), new UV(x, y), view.Id);
             _log.Debug($"[Tool.create_room_tag] room={roomId}, tag={RevitElementIdExtensions.ToInt64(tag.Id)}.");
             return (1, new long[] { RevitElementIdExtensions.ToInt64(tag.Id) }, $"Tagged room {roomId}.");
         });
@@ -72,8 +72,10 @@ internal sealed class RevitAnnotateTools
                     _log.Debug($"[Tool.{toolName}] skipped element {RevitElementIdExtensions.ToInt64(element.Id)} (no bounding box).");
                     continue;
                 }
-                var tag = IndependentTag.Create(doc, view.Id, new Reference(element), false,
-                    TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, center);
+                Element tag = element is Room
+                    ? doc.Create.NewRoomTag(new LinkElementId(element.Id), new UV(center.X, center.Y), view.Id)
+                    : IndependentTag.Create(doc, view.Id, new Reference(element), false,
+                        TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, center);
                 tagged.Add(RevitElementIdExtensions.ToInt64(tag.Id));
             }
             _log.Debug($"[Tool.{toolName}] tagged={tagged.Count}.");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using ZalsaNia.Revit.Tooling.Compatibility;
 using ZalsaNia.Revit.Contracts;
@@ -52,18 +53,15 @@ internal sealed class RevitAnnotateTools
         {
             Element room = doc.GetElement(roomId.ToElementId()) ??
                            throw new InvalidOperationException($"Room {roomId} not found.");
-            IndependentTag tag = IndependentTag.Create(
-                doc, view.Id, new Reference(room), false,
-                TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal,
-                new XYZ(x, y, 0.0));
+            RoomTag tag = doc.Create.NewRoomTag(new LinkElementId(room.Id), new UV(x, y), view.Id);
             _log.Debug($"[Tool.create_room_tag] room={roomId}, tag={tag.Id.ToInt64()}.");
             return (1, new[] { tag.Id.ToInt64() }, $"Tagged room {roomId}.");
         });
     }
 
     /// <summary>
-    /// Shared tagger: places an <see cref="IndependentTag"/> for every element whose
-    /// bounding box center is available.
+    /// Shared tagger: places a <see cref="RoomTag"/> for every room and an <see cref="IndependentTag"/>
+    /// for every other element whose bounding box center is available.
     /// </summary>
     private Task<RevitWriteResult> TagByCategoryAsync(string toolName, BuiltInCategory category, long[]? ids)
     {
@@ -91,9 +89,11 @@ internal sealed class RevitAnnotateTools
                     continue;
                 }
 
-                IndependentTag tag = IndependentTag.Create(
-                    doc, view.Id, new Reference(element), false,
-                    TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, center);
+                Element tag = element is Room
+                    ? doc.Create.NewRoomTag(new LinkElementId(element.Id), new UV(center.X, center.Y), view.Id)
+                    : IndependentTag.Create(
+                        doc, view.Id, new Reference(element), false,
+                        TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, center);
                 tagged.Add(tag.Id.ToInt64());
             }
 
