@@ -353,6 +353,8 @@ public class WriteToolsEditTests
         Assert.Equal(12.5, h.Box(h.Walls[0])[5], 6);
         Assert.Equal("0", h.Param(Level("Level 2"), "Building Story"));
         Assert.Equal("Roof", h.Param(h.Room, "Upper Limit"));
+        h.Ok("bulk_modify_parameter_values", new { elementIds = new[] { h.Room }, parameterName = "Upper Limit", operation = "find_replace", findText = Level("Roof").ToString(), replaceText = Level("Level 2").ToString() });
+        Assert.Equal("Level 2", h.Param(h.Room, "Upper Limit"));
         Assert.Contains("not in a correct format", h.Fail("set_type_parameters", new { typeId = h.TypeOf(h.Door), parameters = new[] { new { name = "Width", value = "wide" } } }));
         Assert.Contains("not in a correct format", h.Fail("bulk_modify_parameter_values", new { elementIds = new[] { h.Walls[0] }, parameterName = "Unconnected Height", operation = "clear" }));
         Assert.Equal("12.5", h.Param(h.Walls[0], "Unconnected Height"));

@@ -242,7 +242,13 @@ internal sealed class RevitEditTools
                     continue;
                 }
 
-                var current = parameter.AsValueString() ?? parameter.AsString() ?? string.Empty;
+                var current = parameter.StorageType switch
+                {
+                    StorageType.Integer => parameter.AsInteger().ToString(CultureInfo.InvariantCulture),
+                    StorageType.Double => parameter.AsDouble().ToString(CultureInfo.InvariantCulture),
+                    StorageType.ElementId when parameter.AsElementId() != ElementId.InvalidElementId => parameter.AsElementId().ToInt64().ToString(CultureInfo.InvariantCulture),
+                    _ => parameter.AsValueString() ?? parameter.AsString() ?? string.Empty,
+                };
                 string next;
                 switch (op)
                 {

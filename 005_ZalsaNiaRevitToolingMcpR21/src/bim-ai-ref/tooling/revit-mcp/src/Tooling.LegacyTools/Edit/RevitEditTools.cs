@@ -243,7 +243,13 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Edit
                         continue;
                     }
 
-                    var current = parameter.AsValueString() ?? parameter.AsString() ?? string.Empty;
+                    var current = parameter.StorageType switch
+                    {
+                        StorageType.Integer => parameter.AsInteger().ToString(CultureInfo.InvariantCulture),
+                        StorageType.Double => parameter.AsDouble().ToString(CultureInfo.InvariantCulture),
+                        StorageType.ElementId when parameter.AsElementId() != ElementId.InvalidElementId => parameter.AsElementId().ToInt64().ToString(CultureInfo.InvariantCulture),
+                        _ => parameter.AsValueString() ?? parameter.AsString() ?? string.Empty,
+                    };
                     string next;
                     switch (op)
                     {
