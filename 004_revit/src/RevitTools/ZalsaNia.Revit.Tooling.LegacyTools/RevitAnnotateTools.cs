@@ -95,7 +95,7 @@ internal sealed class RevitAnnotateTools
             try
             {
                 var (affected, ids, message) = mutate(doc, view);
-                tx.Commit();
+                if (tx.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit rolled back the transaction during commit.");
                 _log.Debug($"[Tool.{toolName}] committed; affected={affected}.");
                 return new RevitWriteResult(true, affected, message, ids);
             }

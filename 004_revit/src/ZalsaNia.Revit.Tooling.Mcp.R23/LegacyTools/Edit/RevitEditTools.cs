@@ -407,7 +407,7 @@ internal sealed class RevitEditTools
             try
             {
                 var (affectedCount, createdIds, summary) = mutate(app);
-                tx.Commit();
+                if (tx.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit rolled back the transaction during commit.");
                 _log.Debug($"[Tool.{toolName}] committed; affected={affectedCount}.");
                 return new RevitWriteResult(true, affectedCount, summary, createdIds);
             }

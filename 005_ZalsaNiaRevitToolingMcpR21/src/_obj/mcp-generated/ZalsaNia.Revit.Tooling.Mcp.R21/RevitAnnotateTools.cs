@@ -116,7 +116,7 @@ internal sealed class RevitAnnotateTools
             try
             {
                 (int affected, long[] ids, string summary) = mutate(doc, view);
-                transaction.Commit();
+                if (transaction.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit rolled back the transaction during commit.");
                 _log.Debug($"[Tool.{toolName}] committed; affected={affected}.");
                 return new RevitWriteResult(true, affected, summary, ids);
             }

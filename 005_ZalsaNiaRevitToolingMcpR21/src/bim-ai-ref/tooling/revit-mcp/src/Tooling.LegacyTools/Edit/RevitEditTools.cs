@@ -402,7 +402,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Edit
                     try
                     {
                         var (affected, ids, summary) = mutate(app);
-                        tx.Commit();
+                        if (tx.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit rolled back the transaction during commit.");
                         _log.Debug($"[Tool.{toolName}] committed; affected={affected}.");
                         return new RevitWriteResult(true, affected, summary, ids);
                     }
