@@ -266,6 +266,16 @@ public class ReadToolsIISpatialChangeTests
     }
 
     [Fact]
+    public void Doors_and_windows_sized_on_their_type_give_the_types_width_times_height()
+    {
+        using var s = new AddinSession("stock-inserts.json"); // Width/Height on the types only
+        var inserts = new FilteredElementCollector(s.Document).OfClass(typeof(FamilyInstance)).Select(e => e.Id.Value).Order().ToArray();
+        Assert.Equal(3 * 7.0, (double)s.Call("get_opening_area", new { elementId = inserts[0] }));
+        Assert.Equal(3 * 4.0, (double)s.Call("get_opening_area", new { elementId = inserts[1] }));
+        Assert.Equal(33.0 / (300 - 33.0), (double)s.Call("get_facade_opening_ratio"), 9);
+    }
+
+    [Fact]
     public void Verify_elements_colored_compares_the_active_views_surface_colour()
     {
         using var house = new SpatialHouse();

@@ -137,12 +137,13 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                     && type.Function == WallFunction.Exterior);
         }
 
-        /// <summary>Width×height for doors/windows; falls back to the element's computed host
+        /// <summary>Width×height for doors/windows (the instance's, else its type's); falls back to the element's computed host
         /// area parameter when neither is present.</summary>
         private static double OpeningArea(Element element)
         {
-            var width = element.LookupParameter("Width")?.AsDouble();
-            var height = element.LookupParameter("Height")?.AsDouble();
+            var type = element.Document.GetElement(element.GetTypeId());
+            var width = (element.LookupParameter("Width") ?? type?.LookupParameter("Width"))?.AsDouble();
+            var height = (element.LookupParameter("Height") ?? type?.LookupParameter("Height"))?.AsDouble();
             if (width is double w && w > 0 && height is double h && h > 0)
             {
                 return w * h;

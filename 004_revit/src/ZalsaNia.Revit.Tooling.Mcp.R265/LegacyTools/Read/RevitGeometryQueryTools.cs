@@ -134,9 +134,10 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                 var element = doc.GetElement(elementId.ToElementId())
                     ?? throw new InvalidOperationException($"Element {elementId} not found.");
 
-                // Family instances expose Width/Height parameters; that is the host opening size.
-                var width = element.LookupParameter("Width")?.AsDouble();
-                var height = element.LookupParameter("Height")?.AsDouble();
+                // Family instances expose Width/Height parameters, or their type does; that is the host opening size.
+                var type = doc.GetElement(element.GetTypeId());
+                var width = (element.LookupParameter("Width") ?? type?.LookupParameter("Width"))?.AsDouble();
+                var height = (element.LookupParameter("Height") ?? type?.LookupParameter("Height"))?.AsDouble();
                 var area = width is > 0d && height is > 0d
                     ? width.Value * height.Value
                     : (element.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED)

@@ -213,8 +213,9 @@ internal sealed class RevitGeometryQueryTools
             var element = doc.GetElement(elementId.ToElementId())
                 ?? throw new InvalidOperationException($"Element {elementId} not found.");
 
-            var width = element.LookupParameter("Width")?.AsDouble();
-            var height = element.LookupParameter("Height")?.AsDouble();
+            var type = doc.GetElement(element.GetTypeId());
+            var width = (element.LookupParameter("Width") ?? type?.LookupParameter("Width"))?.AsDouble();
+            var height = (element.LookupParameter("Height") ?? type?.LookupParameter("Height"))?.AsDouble();
             var area = width is > 0 && height is > 0
                 ? width.Value * height.Value
                 : (element.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED)
