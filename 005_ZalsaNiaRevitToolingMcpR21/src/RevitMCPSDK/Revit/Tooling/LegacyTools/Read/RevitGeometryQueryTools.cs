@@ -107,7 +107,7 @@ internal sealed class RevitGeometryQueryTools
         var element = doc.GetElement(elementId.ToElementId())
             ?? throw new InvalidOperationException($"Element {elementId} not found.");
 
-        if (requireRoof && !(element is RoofBase) && !(doc.GetElement(element.GetTypeId()) is RoofType))
+        if (requireRoof && !(element is RoofBase) && !(element is RoofType) && !(doc.GetElement(element.GetTypeId()) is RoofType))
         {
             throw new InvalidOperationException($"Element {elementId} is not a roof.");
         }
