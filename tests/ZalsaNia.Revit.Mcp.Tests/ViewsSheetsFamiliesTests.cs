@@ -291,6 +291,15 @@ public class ViewsSheetsFamiliesTests
     }
 
     [Fact]
+    public void Add_family_parameter_of_the_material_spec_takes_revits_material_spec()
+    {
+        using var session = new AddinSession("i8-bracket.rfa");
+        Ok(session.Call("add_family_parameter", new { name = "Finish", specType = "Material", isInstance = true }));
+        const string code = "return app.ActiveUIDocument.Document.FamilyManager.get_Parameter(\"Finish\").Definition.GetDataType().TypeId;";
+        Assert.Equal("autodesk.spec.reference:material-1.0.0", (string?)SendCode(session, code));
+    }
+
+    [Fact]
     public void Create_workset_adds_worksets_elements_can_move_to()
     {
         using var session = new AddinSession("i8-workshared.json");

@@ -16,6 +16,7 @@ namespace Autodesk.Revit.DB
             public static ForgeTypeId Text => new("autodesk.spec:spec.string-2.0.0");
             public static ForgeTypeId Url => new("autodesk.spec.string:url-2.0.0");
         }
+        public static class Reference { public static ForgeTypeId Material => new("autodesk.spec.reference:material-1.0.0"); }
 
         /// <summary>How a parameter of this spec is stored.</summary>
         internal static StorageType StorageOf(ForgeTypeId spec) =>

@@ -106,7 +106,7 @@ namespace ZalsaNia.Revit.Tooling.Compatibility
                 case "volume": return SpecTypeId.Volume;
                 case "boolean": case "yesno": return SpecTypeId.Boolean.YesNo;
                 case "url": return SpecTypeId.String.Url;
-                case "material": return new ForgeTypeId("91931440-b849-4686-b674-8631e0c8e4db");
+                case "material": return SpecTypeId.Reference.Material;
                 case "angle": return SpecTypeId.Angle;
                 default: return SpecTypeId.String.Text;
             }

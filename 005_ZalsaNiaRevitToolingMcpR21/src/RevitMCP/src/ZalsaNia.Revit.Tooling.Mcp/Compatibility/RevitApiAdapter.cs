@@ -160,6 +160,10 @@ namespace ZalsaNia.Revit.Tooling.Compatibility
                     return ParameterType.YesNo;
                 case "url":
                     return ParameterType.URL;
+                case "material":
+                    return ParameterType.Material;
+                case "angle":
+                    return ParameterType.Angle;
                 default:
                     return ParameterType.Text;
             }
