@@ -41,6 +41,14 @@ public class WriteToolsCreateTests
     }
 
     [Fact]
+    public void Create_line_based_elements_places_a_framing_symbol_as_a_structural_beam()
+    {
+        using var s = new AddinSession();
+        var beam = Ok(s.Call("create_line_based_elements", new { familyTypeId = Symbol(s, "W12X26"), segments = new[] { Seg(0, 0, 12, 0, 10) } }));
+        Assert.Equal("0", Param(s, Id(beam), "Start Level Offset")); // a structural beam's own parameter
+    }
+
+    [Fact]
     public void Create_surface_based_elements_makes_one_floor_per_contour()
     {
         using var s = new AddinSession();

@@ -115,7 +115,10 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                             }
 
                             var beamLine = Line.CreateBound(ToXyz(segment.Start), ToXyz(segment.End));
-                            var instance = doc.Create.NewFamilyInstance(beamLine, symbol, level, StructuralType.NonStructural);
+                            var structuralType = symbol.Category?.BuiltInCategory == BuiltInCategory.OST_StructuralFraming
+                                ? StructuralType.Beam
+                                : StructuralType.NonStructural;
+                            var instance = doc.Create.NewFamilyInstance(beamLine, symbol, level, structuralType);
                             created.Add(instance.Id.ToInt64());
                             break;
 

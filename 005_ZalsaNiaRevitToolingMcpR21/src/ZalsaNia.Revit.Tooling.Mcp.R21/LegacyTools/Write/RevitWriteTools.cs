@@ -107,7 +107,10 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                         }
 
                         Line line = Line.CreateBound(ToXyz(segment.Start), ToXyz(segment.End));
-                        FamilyInstance instance = doc.Create.NewFamilyInstance(line, symbol, level, StructuralType.NonStructural);
+                        StructuralType structuralType = symbol.Category != null && symbol.Category.Id.IntegerValue == (int)BuiltInCategory.OST_StructuralFraming
+                            ? StructuralType.Beam
+                            : StructuralType.NonStructural;
+                        FamilyInstance instance = doc.Create.NewFamilyInstance(line, symbol, level, structuralType);
                         created.Add(instance.Id.ToInt64());
                         continue;
                     }
