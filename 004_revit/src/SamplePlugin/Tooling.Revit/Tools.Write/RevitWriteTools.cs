@@ -55,6 +55,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
 
                 var level = levelId.HasValue
                     ? doc.GetElement(levelId.Value.ToElementId()) as Level
+                        ?? throw new InvalidOperationException($"Level {levelId.Value} not found.")
                     : null;
 
                 var created = new List<long>();
@@ -168,6 +169,11 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     {
                         var from = ToXyz(points[i]);
                         var to = ToXyz(points[(i + 1) % points.Length]);
+                        if (i == points.Length - 1 && from.IsAlmostEqualTo(to))
+                        {
+                            continue; // the contour repeats its first point: it is closed already
+                        }
+
                         loop.Append(Line.CreateBound(from, to));
                     }
 
@@ -424,23 +430,29 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
 
         private static void SetParameter(Parameter parameter, string value)
         {
+            bool set;
             switch (parameter.StorageType)
             {
                 case StorageType.String:
-                    parameter.Set(value);
+                    set = parameter.Set(value);
                     break;
                 case StorageType.Integer:
-                    parameter.Set(int.Parse(value, CultureInfo.InvariantCulture));
+                    set = parameter.Set(int.Parse(value, CultureInfo.InvariantCulture));
                     break;
                 case StorageType.Double:
-                    parameter.Set(double.Parse(value, CultureInfo.InvariantCulture));
+                    set = parameter.Set(double.Parse(value, CultureInfo.InvariantCulture));
                     break;
                 case StorageType.ElementId:
-                    parameter.Set(long.Parse(value, CultureInfo.InvariantCulture).ToElementId());
+                    set = parameter.Set(long.Parse(value, CultureInfo.InvariantCulture).ToElementId());
                     break;
                 default:
                     throw new InvalidOperationException(
                         $"Parameter storage type '{parameter.StorageType}' is not settable.");
+            }
+
+            if (!set)
+            {
+                throw new InvalidOperationException($"Parameter '{parameter.Definition?.Name}' rejected the value '{value}'.");
             }
         }
 

@@ -43,7 +43,9 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     type.Activate();
                 }
 
-                Level level = levelId.HasValue ? doc.GetElement(levelId.Value.ToElementId()) as Level : null;
+                Level level = levelId.HasValue
+                    ? doc.GetElement(levelId.Value.ToElementId()) as Level ?? throw new InvalidOperationException($"Level {levelId.Value} not found.")
+                    : null;
                 var created = new List<long>();
                 foreach (RevitPoint point in points ?? Array.Empty<RevitPoint>())
                 {
@@ -157,6 +159,11 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     {
                         XYZ start = ToXyz(pts[i]);
                         XYZ end = ToXyz(pts[(i + 1) % pts.Length]);
+                        if (i == pts.Length - 1 && start.IsAlmostEqualTo(end))
+                        {
+                            continue; // the contour repeats its first point: it is closed already
+                        }
+
                         loop.Append(Line.CreateBound(start, end));
                     }
 
@@ -390,22 +397,28 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
 
         private static void SetParameter(Parameter parameter, string value)
         {
+            bool set;
             switch (parameter.StorageType)
             {
                 case StorageType.String:
-                    parameter.Set(value);
+                    set = parameter.Set(value);
                     break;
                 case StorageType.Integer:
-                    parameter.Set(int.Parse(value, CultureInfo.InvariantCulture));
+                    set = parameter.Set(int.Parse(value, CultureInfo.InvariantCulture));
                     break;
                 case StorageType.Double:
-                    parameter.Set(double.Parse(value, CultureInfo.InvariantCulture));
+                    set = parameter.Set(double.Parse(value, CultureInfo.InvariantCulture));
                     break;
                 case StorageType.ElementId:
-                    parameter.Set(long.Parse(value, CultureInfo.InvariantCulture).ToElementId());
+                    set = parameter.Set(long.Parse(value, CultureInfo.InvariantCulture).ToElementId());
                     break;
                 default:
                     throw new InvalidOperationException($"Parameter storage type '{parameter.StorageType}' is not settable.");
+            }
+
+            if (!set)
+            {
+                throw new InvalidOperationException($"Parameter '{parameter.Definition?.Name}' rejected the value '{value}'.");
             }
         }
 
