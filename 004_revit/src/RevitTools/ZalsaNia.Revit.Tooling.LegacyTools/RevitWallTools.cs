@@ -33,6 +33,7 @@ internal sealed class RevitWallTools
         {
             var basetype = baseTypeId != null
                 ? doc.GetElement(RevitElementIdExtensions.ToElementId(baseTypeId.Value)) as WallType
+                    ?? throw new InvalidOperationException($"Wall type {baseTypeId.Value} not found.")
                 : null;
             if (basetype == null)
             {

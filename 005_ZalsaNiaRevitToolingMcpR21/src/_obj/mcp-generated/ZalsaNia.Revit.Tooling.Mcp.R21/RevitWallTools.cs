@@ -41,6 +41,7 @@ internal sealed class RevitWallTools
         {
             Autodesk.Revit.DB.ElementType? baseType = baseTypeId.HasValue
                 ? doc.GetElement(baseTypeId.Value.ToElementId()) as Autodesk.Revit.DB.WallType
+                  ?? throw new InvalidOperationException($"Wall type {baseTypeId.Value} not found.")
                 : null;
             if (baseType == null)
             {
