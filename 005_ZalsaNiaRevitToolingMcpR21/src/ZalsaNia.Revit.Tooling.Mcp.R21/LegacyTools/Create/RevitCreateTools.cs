@@ -126,7 +126,9 @@ internal sealed class RevitCreateTools
         {
             var level = doc.GetElement(levelId.ToElementId()) as Level
                         ?? throw new InvalidOperationException($"Level {levelId} not found.");
-            var roofType = (roofTypeId is { } id ? doc.GetElement(id.ToElementId()) as RoofType : null)
+            var roofType = (roofTypeId is { } id
+                               ? doc.GetElement(id.ToElementId()) as RoofType ?? throw new InvalidOperationException($"Roof type {id} not found.")
+                               : null)
                            ?? new FilteredElementCollector(doc).OfClass(typeof(RoofType)).Cast<RoofType>().FirstOrDefault()
                            ?? throw new InvalidOperationException("No roof type available.");
             var profile = ToCurveArray(contour);
@@ -155,7 +157,9 @@ internal sealed class RevitCreateTools
                 symbol.Activate();
             }
 
-            var level = (levelId is { } id ? doc.GetElement(id.ToElementId()) as Level : null)
+            var level = (levelId is { } id
+                            ? doc.GetElement(id.ToElementId()) as Level ?? throw new InvalidOperationException($"Level {id} not found.")
+                            : null)
                         ?? new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().FirstOrDefault()
                         ?? throw new InvalidOperationException("Document has no levels.");
             var line = Line.CreateBound(new XYZ(x1, y1, z1), new XYZ(x2, y2, z2));
@@ -284,8 +288,12 @@ internal sealed class RevitCreateTools
     {
         return _executor.RunOnRevitAsync(app =>
         {
-            var doc = (app.ActiveUIDocument
-                       ?? throw new InvalidOperationException("No active Revit document.")).Document;
+            if (app.ActiveUIDocument is not { } uidoc)
+            {
+                return new RevitWriteResult(false, 0, "No active Revit document.", null);
+            }
+
+            var doc = uidoc.Document;
             using var txn = new Transaction(doc, toolName);
             txn.Start();
             try
