@@ -308,6 +308,7 @@ public class AnalyticsBatchDocumentTests
         Assert.Equal(new[] { 5.0, 15, 25 }, boxes.Select(b => Math.Round(Mid(b, "X"), 6)).Order());
         Assert.All(boxes, b => Assert.Equal((0.0, 20.0, 2.0), ((double)b["Min"]!["Y"]!, (double)b["Max"]!["Y"]!, (double)b["Max"]!["Z"]!)));
         Assert.Equal("2", Parameter(session, (long)left["beamIds"]![0]!, "Start Level Offset"));
+        Assert.Equal("2", Parameter(session, (long)left["beamIds"]![0]!, "End Level Offset"));
         Assert.Equal(8, Ids(session, "Structural Framing").Length);
     }
 

@@ -21,6 +21,7 @@ namespace Autodesk.Revit.DB
         ROOM_UPPER_OFFSET = -1006931,
         ROOM_LOWER_OFFSET = -1006932,
         STRUCTURAL_BEAM_END0_ELEVATION = -1013410,
+        STRUCTURAL_BEAM_END1_ELEVATION = -1013411,
         // The stand-in's own standard parameters of walls, floors, roofs, levels and rooms.
         LEVEL_ELEV = -1007000,
         WALL_USER_HEIGHT_PARAM = -1001300,

@@ -116,12 +116,13 @@ namespace ZalsaNia.Revit.Tooling.Structure
 
             if (Math.Abs(arguments.ElevationOffsetFeet) > 1e-9) {
                 foreach (var beamId in system.GetBeamIds()) {
-                    var elevationParameter = document.GetElement(beamId)?.get_Parameter(
-                        BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION);
-                    if (elevationParameter == null || elevationParameter.IsReadOnly ||
-                        !elevationParameter.Set(arguments.ElevationOffsetFeet)) {
-                        throw new InvalidOperationException(
-                            "The beam system elevation offset could not be applied to every beam.");
+                    foreach (var end in new[] { BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION, BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION }) {
+                        var elevationParameter = document.GetElement(beamId)?.get_Parameter(end);
+                        if (elevationParameter == null || elevationParameter.IsReadOnly ||
+                            !elevationParameter.Set(arguments.ElevationOffsetFeet)) {
+                            throw new InvalidOperationException(
+                                "The beam system elevation offset could not be applied to every beam.");
+                        }
                     }
                 }
             }
