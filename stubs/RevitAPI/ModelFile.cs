@@ -10,7 +10,8 @@
 //   "materials": [ { "name": "Brick", "materialClass": "Masonry" } ],
 //   "wallTypes" | "floorTypes" | "roofTypes" | "ceilingTypes": [ { "name": "...", "function": "Exterior",
 //       "layers": [ { "function": "Structure", "material": "Concrete", "width": 0.5 } ] } ],
-//   "families": [ { "name": "Door", "category": "OST_Doors", "inPlace": false, "sizeOnType": false, "types": [ { "name": "...", "parameters": { "Width": 3 } } ] } ],
+//   "families": [ { "name": "Door", "category": "OST_Doors", "inPlace": false, "sizeOnType": false, "referencePlanes": [ "CenterLeftRight", "NotAReference" ],
+//       "types": [ { "name": "...", "parameters": { "Width": 3 } } ] } ],
 //   "elements": [ { "id": "w1", "class": "Wall|Floor|Ceiling|Roof|FamilyInstance|Room|Grid|ModelLine|RoomSeparationLine|Opening|Pipe",
 //       "name": "...", "family": "...", "type": "...", "level": "Level 1", "points": [[x, y, z], ...], "height": 10,
 //       "host": "w1", "parameters": { "Comments": "..." } } ],
@@ -154,6 +155,7 @@ namespace Autodesk.Revit.ApplicationServices
                 var family = doc.Elements.OfType<Family>().FirstOrDefault(x => x.Name == (string?)f["name"]) ?? AddFamily(doc, (string)f["name"]!, Category(f["category"]));
                 family.IsInPlace = (bool?)f["inPlace"] ?? family.IsInPlace;
                 family.SizeOnType = (bool?)f["sizeOnType"] ?? family.SizeOnType;
+                if (f["referencePlanes"] is JArray planes) family.ReferencePlanes = planes.Select(p => Enum.Parse<FamilyInstanceReferenceType>((string)p!)).ToArray();
                 foreach (var t in Items(f["types"]))
                     if (!doc.Elements.OfType<FamilySymbol>().Any(s => s.Family == family && s.Name == (string?)t["name"]))
                         AddSymbol(doc, family, (string)t["name"]!, t["parameters"] as JObject);
@@ -293,6 +295,7 @@ namespace Autodesk.Revit.ApplicationServices
                 ["category"] = f.FamilyCategoryValue.ToString(),
                 ["inPlace"] = f.IsInPlace,
                 ["sizeOnType"] = f.SizeOnType,
+                ["referencePlanes"] = new JArray(f.ReferencePlanes.Select(p => p.ToString())),
                 ["types"] = new JArray(doc.Elements.OfType<FamilySymbol>().Where(s => s.Family == f).Select(s => new JObject { ["name"] = s.Name, ["parameters"] = StoredParameters(s) })),
             }));
             var elements = new JArray();

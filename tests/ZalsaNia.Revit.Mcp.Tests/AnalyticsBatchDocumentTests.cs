@@ -354,6 +354,24 @@ public class AnalyticsBatchDocumentTests
     }
 
     [Fact]
+    public void Dimensions_measure_family_instances_to_the_centre_plane_across_the_line()
+    {
+        using var session = new AddinSession("i6a-campus.json");
+        long panel = Ids(session, "Electrical Equipment")[0], desk = Ids(session, "Furniture")[0], window = Ids(session, "Windows")[0];
+        var result = session.Call("create_dimensions", new { dimensions = new object[]
+        {
+            new { startPoint = new { x = -5, y = -2, z = 0 }, endPoint = new { x = 25, y = -2, z = 0 }, elementIds = new[] { panel, desk } },
+            new { startPoint = new { x = 25, y = -2, z = 0 }, endPoint = new { x = 25, y = 20, z = 0 }, elementIds = new[] { desk, window } },
+        } });
+
+        var ids = result["dimensions"]!.Select(d => (long)d["dimensionId"]!).ToArray();
+        // The panel's family has no centre plane, only one that is not a reference: its face at x = 2 (2 ft wide at x = 1)
+        // is measured to the desk at x = 15; along y the desk (y = 5) and the window (y = 10) by their front/back planes.
+        Assert.Equal("13", Parameter(session, ids[0], "Value"));
+        Assert.Equal("5", Parameter(session, ids[1], "Value"));
+    }
+
+    [Fact]
     public void Dimensions_check_their_requests_views_and_styles()
     {
         using var session = new AddinSession("house.json");

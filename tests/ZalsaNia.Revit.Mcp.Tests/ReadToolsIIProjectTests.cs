@@ -5,7 +5,7 @@ namespace ZalsaNia.Revit.Mcp.Tests;
 
 /// <summary>The campus model (i6a-campus.json): a 20 x 10 ft box of four exterior walls drawn clockwise
 /// (west, north, east, south), an interior wall, a window (3 x 4) in the north wall, a door (3 x 7) in the
-/// south wall, a beam, a desk, a light, a panel, two pipes, a room, two schedules and two links.</summary>
+/// south wall, a beam, a desk, a light, a panel (its family's one reference plane is not a reference), two pipes, a room, two schedules and two links.</summary>
 public sealed class CampusSession : IDisposable
 {
     public AddinSession Session { get; } = new("i6a-campus.json");

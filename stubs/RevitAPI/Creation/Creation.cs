@@ -135,6 +135,8 @@ namespace Autodesk.Revit.Creation
         {
             if (references.Size < 2 || references.Any(r => _document.GetElement(r.ElementId) == null))
                 throw new RevitArgumentException("A dimension needs at least two references to elements of this document.");
+            if (references.Any(r => !r.CanMeasureAlong(_document, line.Direction)))
+                throw new RevitArgumentException("A reference cannot be dimensioned along the dimension line.");
             var type = _document.Elements.OfType<DimensionType>().FirstOrDefault()
                 ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document has no dimension type.");
             var dimension = new Dimension(_document, view, line, references);

@@ -108,6 +108,18 @@ namespace Autodesk.Revit.DB
         internal Reference(ElementId id, Face? face = null) { ElementId = id; Face = face; }
         public ElementId ElementId { get; }
         internal Face? Face { get; }
+        /// <summary>The type of the family reference plane this refers to, if it refers to one.</summary>
+        internal FamilyInstanceReferenceType? PlaneType { get; init; }
+
+        /// <summary>Whether a dimension along the direction can measure to it: never to a plane that is not a
+        /// reference, and to a centre plane only when it crosses the line.</summary>
+        internal bool CanMeasureAlong(Document document, XYZ direction) => PlaneType switch
+        {
+            null => true,
+            FamilyInstanceReferenceType.NotAReference => false,
+            var type => document.GetElement(ElementId) is FamilyInstance instance
+                && Math.Abs((type == FamilyInstanceReferenceType.CenterLeftRight ? instance.HandOrientation : instance.FacingOrientation).DotProduct(direction)) > 1e-6,
+        };
     }
 
     public class ReferenceArray : ApiArray<Reference>

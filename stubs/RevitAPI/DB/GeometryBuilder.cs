@@ -65,7 +65,7 @@ namespace Autodesk.Revit.DB.Geometry
                     {
                         // Inserts run along their host wall and are as deep as it is thick.
                         var host = instance.Host as Wall;
-                        var along = host != null ? (host.Curve.GetEndPoint(1) - host.Curve.GetEndPoint(0)).Normalize() : new XYZ(Math.Cos(lp.Rotation), Math.Sin(lp.Rotation), 0);
+                        var along = instance.HandOrientation;
                         var depth = host?.Width ?? symbol.Size("Depth", width);
                         var half = along * (width / 2);
                         yield return Band(Line.CreateBound(lp.Point - half, lp.Point + half), depth, lp.Point.Z, height, instance.Id);

@@ -118,21 +118,19 @@ public static class RevitDimensionTools
         if (element is Wall wall)
             return FindBestPlanarFaceReference(wall, view, dimensionDirection) ?? new Reference(wall);
         if (element is FamilyInstance familyInstance)
-            return FindFamilyReference(familyInstance) ?? FindBestPlanarFaceReference(familyInstance, view, dimensionDirection) ?? new Reference(familyInstance);
+            return FindFamilyReference(familyInstance, dimensionDirection) ?? FindBestPlanarFaceReference(familyInstance, view, dimensionDirection) ?? new Reference(familyInstance);
         if (element is Grid or ReferencePlane)
             return new Reference(element);
         return FindBestPlanarFaceReference(element, view, dimensionDirection) ?? new Reference(element);
     }
 
-    private static Reference? FindFamilyReference(FamilyInstance familyInstance)
+    private static Reference? FindFamilyReference(FamilyInstance familyInstance, XYZ dimensionDirection)
     {
-        foreach (var type in new[] { FamilyInstanceReferenceType.CenterLeftRight, FamilyInstanceReferenceType.CenterFrontBack, FamilyInstanceReferenceType.NotAReference })
-        {
-            var reference = familyInstance.GetReferences(type).FirstOrDefault();
-            if (reference is not null)
-                return reference;
-        }
-        return null;
+        // The centre plane crossing the dimension line: left/right across the family's x axis, else front/back.
+        var type = Math.Abs(familyInstance.HandOrientation.DotProduct(dimensionDirection)) >= Math.Abs(familyInstance.FacingOrientation.DotProduct(dimensionDirection))
+            ? FamilyInstanceReferenceType.CenterLeftRight
+            : FamilyInstanceReferenceType.CenterFrontBack;
+        return familyInstance.GetReferences(type).FirstOrDefault();
     }
 
     private static Reference? FindBestPlanarFaceReference(Element element, View view, XYZ dimensionDirection)
