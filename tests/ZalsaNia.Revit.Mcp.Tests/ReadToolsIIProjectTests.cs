@@ -226,6 +226,16 @@ public class ReadToolsIIProjectChangeTests
     }
 
     [Fact]
+    public void Facade_opening_ratio_leaves_out_a_door_in_an_interior_wall()
+    {
+        using var session = new AddinSession("i6a-campus.json");
+        var wall = new FilteredElementCollector(session.Document).OfClass(typeof(Wall)).Single(w => w.Name == "Generic - 200mm").Id.Value;
+        var door = (long)session.Call("search_family_symbols", new { query = "915 x 2134mm" }).Single()["Id"]!;
+        session.Call("create_door", new { wallId = wall, doorTypeId = door, x = 10, y = 5, z = 0 });
+        Assert.Equal(33.0 / 567.0, (double)session.Call("get_facade_opening_ratio"), 9);
+    }
+
+    [Fact]
     public void Facade_opening_ratio_without_exterior_walls_is_zero()
     {
         using var session = new AddinSession();

@@ -64,18 +64,21 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
             });
         }
 
-        /// <summary>[get_facade_opening_ratio] openings area over exterior wall area.</summary>
+        /// <summary>[get_facade_opening_ratio] area of the openings in exterior walls over exterior wall area.</summary>
         public Task<double> GetFacadeOpeningRatioAsync()
         {
             return _executor.RunOnRevitAsync<double>(app =>
             {
                 var doc = RequireDocument(app);
-                double wallArea = ExteriorWalls(doc)
+                var exteriorWalls = ExteriorWalls(doc).ToList();
+                double wallArea = exteriorWalls
                     .Sum(w => ((Element)w).get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED)?.AsDouble() ?? 0);
+                var exteriorWallIds = new HashSet<ElementId>(exteriorWalls.Select(w => ((Element)w).Id));
                 var openings = new FilteredElementCollector(doc)
                     .WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
                         { BuiltInCategory.OST_Doors, BuiltInCategory.OST_Windows }))
-                    .WhereElementIsNotElementType();
+                    .WhereElementIsNotElementType()
+                    .Where(opening => opening is FamilyInstance { Host: Wall host } && exteriorWallIds.Contains(host.Id));
                 double openingArea = openings.Sum(OpeningArea);
                 double ratio = wallArea > 1e-9 ? openingArea / wallArea : 0.0;
                 _log.Debug($"[Tool.get_facade_opening_ratio] openings={openingArea}, walls={wallArea}, ratio={ratio}.");
