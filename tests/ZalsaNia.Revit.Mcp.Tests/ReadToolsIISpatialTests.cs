@@ -303,6 +303,17 @@ public class ReadToolsIISpatialChangeTests
     }
 
     [Fact]
+    public void Check_model_health_counts_neither_sheets_nor_schedules_placed_on_them_as_unused_views()
+    {
+        using var session = new AddinSession();
+        var unused = (int)session.Call("check_model_health")["UnusedViews"]!;
+        var sheet = (long)session.Call("create_sheet", new { number = "A-101" })["ElementIds"]![0]!;
+        var schedule = (long)session.Call("create_schedule", new { categoryName = "Walls" })["ElementIds"]![0]!;
+        session.Call("place_schedule_on_sheet", new { sheetId = sheet, scheduleId = schedule, x = 0.1, y = 1.5 });
+        Assert.Equal(unused, (int)session.Call("check_model_health")["UnusedViews"]!);
+    }
+
+    [Fact]
     public void Check_model_health_scores_warnings_in_place_families_imports_unplaced_rooms()
     {
         using (var clean = new AddinSession())

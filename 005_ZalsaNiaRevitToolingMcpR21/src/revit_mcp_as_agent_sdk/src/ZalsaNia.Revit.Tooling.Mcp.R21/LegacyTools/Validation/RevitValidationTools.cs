@@ -59,13 +59,17 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Validation
                 var placeableViews = new FilteredElementCollector(doc)
                     .OfClass(typeof(Autodesk.Revit.DB.View))
                     .Cast<Autodesk.Revit.DB.View>()
-                    .Where(view => !view.IsTemplate && view.CanBePrinted)
+                    .Where(view => !view.IsTemplate && view.CanBePrinted && view is not ViewSheet)
                     .ToList();
 
                 var viewsOnSheets = new FilteredElementCollector(doc)
                     .OfClass(typeof(Viewport))
                     .Cast<Viewport>()
                     .Select(viewport => viewport.ViewId)
+                    .Concat(new FilteredElementCollector(doc)
+                        .OfClass(typeof(ScheduleSheetInstance))
+                        .Cast<ScheduleSheetInstance>()
+                        .Select(instance => instance.ScheduleId))
                     .ToHashSet();
 
                 var viewsNotOnSheets = placeableViews.Count(view => !viewsOnSheets.Contains(view.Id));
