@@ -552,6 +552,15 @@ public class AnalyticsBatchDocumentTests
     }
 
     [Fact]
+    public void Create_document_file_reads_a_flat_list_of_scalars_as_one_row()
+    {
+        using var session = new AddinSession();
+        var xlsx = session.Call("create_document_file", new { filePath = "i9-flat.xlsx", rows = new object[] { "Area", 12.5 } });
+        var table = session.Call("read_document_file", new { filePath = (string)xlsx["path"]! })["table"]!;
+        Assert.Equal(new[] { "Area", "12.5" }, Assert.Single(table)!.Select(c => (string?)c));
+    }
+
+    [Fact]
     public void Create_document_file_writes_typed_xlsx_cells_and_docx_that_read_back()
     {
         using var session = new AddinSession();

@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using ZalsaNia.Revit.Tooling.Documents;
 
 namespace ZalsaNia.Revit.Tooling.Json;
@@ -33,11 +34,11 @@ internal sealed class FlexibleCellGridConverter : JsonConverter<List<List<CellSp
         var normalizations = 0;
 
         IEnumerable<JToken> rowTokens;
-        if (token is JArray topArray)
+        if (token is JArray topArray && (topArray.Count == 0 || topArray.Any(t => t is JArray)))
             rowTokens = topArray;
         else
         {
-            // A single scalar/object rows value instead of an array: treat as a 1x1 grid.
+            // A single scalar/object rows value, or a flat list of them, instead of an array of rows: one row.
             normalizations++;
             rowTokens = new[] { token };
         }
@@ -54,7 +55,7 @@ internal sealed class FlexibleCellGridConverter : JsonConverter<List<List<CellSp
             }
             else
             {
-                // A bare 'rows':["text"] entry instead of a cell array.
+                // A single scalar/object rows value, or a bare entry beside cell arrays: a one-cell row.
                 normalizations++;
                 grid.Add(new List<CellSpec> { ReadCell(rowToken, ref normalizations) });
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZalsaNia.Revit.Tooling.Documents;
@@ -41,13 +42,13 @@ internal sealed class FlexibleCellGridConverter : JsonConverter<List<List<CellSp
 
         int normalizations = 0;
         IEnumerable<JToken> rows;
-        if (token is JArray array)
+        if (token is JArray array && (array.Count == 0 || array.Any(item => item is JArray)))
         {
             rows = array;
         }
         else
         {
-            // Scalar where an array of rows was expected — one row holding one scalar cell.
+            // Scalar, or a flat list of scalars, where an array of rows was expected — one row of those cells.
             normalizations++;
             rows = new[] { token };
         }
