@@ -561,6 +561,16 @@ public class AnalyticsBatchDocumentTests
     }
 
     [Fact]
+    public void Create_document_file_writes_a_number_with_a_decimal_comma_as_text()
+    {
+        using var session = new AddinSession();
+        var rows = new[] { new object[] { new { value = "1,5", type = "number" } } };
+        var xlsx = session.Call("create_document_file", new { filePath = "i9-comma.xlsx", rows });
+        Assert.Contains(xlsx["warnings"]!, w => ((string?)w)!.Contains("typed 'number' but value '1,5' is not numeric"));
+        Assert.Equal("1,5", (string?)session.Call("read_document_file", new { filePath = (string)xlsx["path"]! })["table"]![0]![0]);
+    }
+
+    [Fact]
     public void Create_document_file_writes_typed_xlsx_cells_and_docx_that_read_back()
     {
         using var session = new AddinSession();

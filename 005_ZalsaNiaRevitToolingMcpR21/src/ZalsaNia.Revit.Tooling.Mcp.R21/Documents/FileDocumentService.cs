@@ -500,7 +500,7 @@ namespace ZalsaNia.Revit.Tooling.Documents
             {
                 case CellTypeNumber:
                     double number;
-                    if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out number))
+                    if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                     {
                         cell.Add(new XElement(ns + "v", number.ToString(CultureInfo.InvariantCulture)));
                     }
