@@ -470,7 +470,7 @@ namespace ZalsaNia.Revit.Tooling.Documents
             using (FileStream output = new FileStream(path, FileMode.Create, FileAccess.Write))
             using (var archive = new ZipArchive(output, ZipArchiveMode.Create))
             {
-                WriteXmlEntry(archive, "[Content_Types].xml", SpreadsheetContentTypes());
+                WriteXmlEntry(archive, "[Content_Types].xml", SpreadsheetContentTypes(path.EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase)));
                 WritePackageRelationship(archive, "xl/workbook.xml", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument");
                 WriteXmlEntry(archive, "xl/workbook.xml", new XDocument(
                     new XElement(spreadsheet + "workbook",
@@ -671,7 +671,7 @@ namespace ZalsaNia.Revit.Tooling.Documents
             return name.Length <= 31 ? name : name.Substring(0, 31);
         }
 
-        private static XDocument SpreadsheetContentTypes()
+        private static XDocument SpreadsheetContentTypes(bool macroEnabled)
         {
             XNamespace ns = "http://schemas.openxmlformats.org/package/2006/content-types";
             return new XDocument(
@@ -684,7 +684,9 @@ namespace ZalsaNia.Revit.Tooling.Documents
                         new XAttribute("ContentType", "application/xml")),
                     new XElement(ns + "Override",
                         new XAttribute("PartName", "/xl/workbook.xml"),
-                        new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml")),
+                        new XAttribute("ContentType", macroEnabled
+                            ? "application/vnd.ms-excel.sheet.macroEnabled.main+xml"
+                            : "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml")),
                     new XElement(ns + "Override",
                         new XAttribute("PartName", "/xl/worksheets/sheet1.xml"),
                         new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"))));
