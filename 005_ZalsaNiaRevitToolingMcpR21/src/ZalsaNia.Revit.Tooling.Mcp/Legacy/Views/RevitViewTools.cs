@@ -280,7 +280,7 @@ internal sealed class RevitViewTools
             try
             {
                 var (count, ids, message) = mutate(uiDoc.Document);
-                tx.Commit();
+                if (tx.Commit() != TransactionStatus.Committed) throw new System.InvalidOperationException("Revit rolled back the transaction during commit.");
                 _log.Debug($"[Tool.{toolName}] committed; affected={count}.");
                 return new RevitWriteResult(success: true, affectedCount: count, message: message, ids: ids);
             }

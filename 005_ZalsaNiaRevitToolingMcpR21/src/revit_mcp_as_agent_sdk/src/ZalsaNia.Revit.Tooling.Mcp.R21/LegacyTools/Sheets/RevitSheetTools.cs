@@ -175,7 +175,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Sheets
                 try
                 {
                     var (affected, ids, description) = mutate(uiDoc.Document);
-                    tx.Commit();
+                    if (tx.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit rolled back the transaction during commit.");
                     _log.Debug($"[Tool.{toolName}] committed; affected={affected}.");
                     return new RevitWriteResult(true, affected, description, ids);
                 }
