@@ -36,9 +36,9 @@ public static class RevitTransactionRunner
                 transaction.Start();
                 log.Debug($"[Tool.{toolName}] Transaction started; transaction={transactionName}.");
                 var result = action(document);
-                transaction.Commit();
-                stopwatch.Stop();
                 var affected = affectedCount?.Invoke(result);
+                if (transaction.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit rolled back the transaction during commit.");
+                stopwatch.Stop();
                 log.Debug($"[Tool.{toolName}] Transaction committed; transaction={transactionName}; affectedCount={affected?.ToString() ?? "unknown"}; elapsedMs={stopwatch.ElapsedMilliseconds}.");
                 return result;
             }
