@@ -312,29 +312,31 @@ public static class RevitProjectAnalyticsTools
             ?? throw new InvalidOperationException("No active Revit document.");
         var document = uiDocument.Document;
         IEnumerable<Element> elements;
+        var builtInCategories = RevitCategoryCatalog.ResolveBuiltInCategories(
+            arguments.CategoryFilters,
+            document,
+            "categoryFilters",
+            false,
+            null,
+            null);
+        var requestedFilters = arguments.CategoryFilters;
+        if (requestedFilters is not null && requestedFilters.Length > 0 && builtInCategories.Count == 0)
+        {
+            throw new ArgumentException("None of the requested category filters could be resolved.", "categoryFilters");
+        }
         if (arguments.SelectedElementsOnly)
         {
             elements = uiDocument.Selection.GetElementIds()
                 .Select(document.GetElement)
                 .Where(element => element is not null)
                 .Cast<Element>()
+                .Where(element => builtInCategories.Count == 0
+                    || RevitCategoryCatalog.TryGetBuiltInCategory(element.Category, out var category) && builtInCategories.Contains(category))
                 .ToList();
         }
         else
         {
             var collector = new FilteredElementCollector(document).WhereElementIsNotElementType();
-            var builtInCategories = RevitCategoryCatalog.ResolveBuiltInCategories(
-                arguments.CategoryFilters,
-                document,
-                "categoryFilters",
-                false,
-                null,
-                null);
-            var requestedFilters = arguments.CategoryFilters;
-            if (requestedFilters is not null && requestedFilters.Length > 0 && builtInCategories.Count == 0)
-            {
-                throw new ArgumentException("None of the requested category filters could be resolved.", "categoryFilters");
-            }
             if (builtInCategories.Count > 0)
             {
                 collector = collector.WherePasses(new ElementMulticategoryFilter(builtInCategories.ToList()));
