@@ -154,7 +154,7 @@ namespace ZalsaNia.Revit.Tooling.Categories
             {
                 if (string.IsNullOrWhiteSpace(token))
                     continue;
-                if (TryResolveBuiltInCategory(token, doc, out var cat, logDebug, logWarn))
+                if (TryResolveBuiltInCategory(token, doc, out var cat, logDebug, null))
                 {
                     if (!list.Contains(cat))
                         list.Add(cat);
