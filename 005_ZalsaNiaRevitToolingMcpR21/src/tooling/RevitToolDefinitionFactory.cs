@@ -82,7 +82,7 @@ namespace ZalsaNia.Revit.Tooling
                 var invocation = method.Invoke(target, arguments)
                     ?? throw new InvalidOperationException(
                         $"Legacy Revit tool '{context.ToolName}' returned null invocation.");
-                var result = await AwaitInvocationAsync(invocation).ConfigureAwait(false);
+                var result = await AwaitInvocationAsync(invocation, method.ReturnType).ConfigureAwait(false);
                 stopwatch.Stop();
                 context.Log.Debug(
                     $"[Tool.{context.ToolName}] Legacy shared invocation success; " +
@@ -192,7 +192,7 @@ namespace ZalsaNia.Revit.Tooling
             return values;
         }
 
-        private static async Task<object?> AwaitInvocationAsync(object invocation)
+        private static async Task<object?> AwaitInvocationAsync(object invocation, Type returnType)
         {
             if (invocation is not Task task)
             {
@@ -201,7 +201,8 @@ namespace ZalsaNia.Revit.Tooling
 
             await task.ConfigureAwait(false);
             var taskType = task.GetType();
-            if (!taskType.IsGenericType)
+            // The declared type decides: an async method's Task is a Task<VoidTaskResult> at run time.
+            if (!returnType.IsGenericType)
             {
                 return null;
             }
