@@ -37,7 +37,7 @@ public static class DynamicCompilerLoader
                 "Compiler directory must not be empty.", nameof(compilerDirectory));
         }
 
-        var compilerPath = Path.Combine(Path.GetFullPath(compilerDirectory), "ZalsaNia.DynamicCompiler.Mcp.dll");
+        var compilerPath = Path.Combine(Path.GetFullPath(compilerDirectory), DynamicCompilerIdentity.CompilerAssemblyName + ".dll");
 
         if (!File.Exists(compilerPath))
         {

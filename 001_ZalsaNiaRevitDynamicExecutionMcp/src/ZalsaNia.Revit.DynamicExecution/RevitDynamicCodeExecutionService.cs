@@ -80,7 +80,7 @@ public sealed class RevitDynamicCodeExecutionService
                 wrappedSource,
                 references,
                 DynamicCompilerIdentity.DynamicAssemblyPrefix + Guid.NewGuid().ToString("N"),
-                "send_code_to_revit.cs"),
+                ToolName + ".cs"),
             cancellationToken).ConfigureAwait(false);
 
         if (!compileResult.Success || compileResult.AssemblyBytes is null)
@@ -125,8 +125,8 @@ public sealed class RevitDynamicCodeExecutionService
         }
 
         var assembly = Assembly.Load(assemblyBytes);
-        var executor = assembly.GetType(GeneratedTypeName, throwOnError: false);
-        var executeMethod = executor?.GetMethod(
+        var executorType = assembly.GetType(GeneratedTypeName, throwOnError: false);
+        var executeMethod = executorType?.GetMethod(
             EntryMethodName,
             BindingFlags.Public | BindingFlags.Static);
 
@@ -305,8 +305,7 @@ public sealed class RevitDynamicCodeExecutionService
     {
         using var sha256 = SHA256.Create();
 
-        byte[] digest = sha256.ComputeHash(Encoding.UTF8.GetBytes(value));
-        return ToHex(digest);
+        return ToHex(sha256.ComputeHash(Encoding.UTF8.GetBytes(value)));
     }
 
     private static string ComputeReferenceDigest(IEnumerable<string> paths)
