@@ -66,7 +66,7 @@ public sealed class InstanceDiscovery : System.IDisposable
             if (_current == null) return;
 
             _current.HeartbeatUtc = System.DateTime.UtcNow;
-            _current.Documents = System.Linq.Enumerable.ToList(documents);
+            _current.Documents = documents.ToList();
             _current.ActiveDocumentInstanceId = activeDocumentInstanceId;
             if (!string.IsNullOrWhiteSpace(catalogFingerprint))
             {
@@ -121,7 +121,7 @@ public sealed class InstanceDiscovery : System.IDisposable
             records.Add(record);
         }
 
-        return System.Linq.Enumerable.ToList(records.OrderBy(record => record.ProcessId));
+        return records.OrderBy(record => record.ProcessId).ToList();
     }
 
     private void WriteAtomic(RevitDiscoveryRecord record)

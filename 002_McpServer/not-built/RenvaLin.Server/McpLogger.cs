@@ -6,7 +6,7 @@ namespace RenvaLin.Server;
 
 /// <summary>
 /// Best-effort plain-text logger for the MCP server.
-/// Files land in %LocalAppData%\RSNBIM\MCP\logs\elteno-mcp-YYYYMMDD.log
+/// Files land in %LocalAppData%\ELTENO\MCP\logs\elteno-mcp-YYYYMMDD.log
 /// and rotate by calendar day; files older than 14 days are removed once per process.
 ///
 /// Writing is try/catch-wrapped: logging must never throw into
@@ -43,15 +43,15 @@ public static class McpLogger
     /// <paramref name="exception"/> if the underlying condition came from
     /// an exception.
     /// </summary>
-    public static void Warn(string message, System.Exception exception = null) => Write("WARN", message, exception);
+    public static void Warn(string message, Exception exception = null) => Write("WARN", message, exception);
 
     /// <summary>
     /// Failure line, written at every minimum level. Exception is optional: sometimes the caller
     /// already folded the exception text into <paramref name="message"/>.
     /// </summary>
-    public static void Error(string message, System.Exception exception = null) => Write("ERROR", message, exception);
+    public static void Error(string message, Exception exception = null) => Write("ERROR", message, exception);
 
-    private static void Write(string level, string message, System.Exception exception)
+    private static void Write(string level, string message, Exception exception)
     {
         if (LevelValue(level) < MinimumLevel) return;
 
@@ -61,24 +61,24 @@ public static class McpLogger
             Directory.CreateDirectory(directory);
             ApplyRetention(directory);
             var path = Path.Combine(directory, string.Format(
-                System.Globalization.CultureInfo.InvariantCulture,
-                "elteno-mcp-{0:yyyyMMdd}.log", System.DateTime.Now));
+                CultureInfo.InvariantCulture,
+                "elteno-mcp-{0:yyyyMMdd}.log", DateTime.Now));
 
             var line = string.Format(
-                System.Globalization.CultureInfo.InvariantCulture,
+                CultureInfo.InvariantCulture,
                 "{0:HH:mm:ss.fff} [{1}] {2}{3}",
-                System.DateTime.Now,
+                DateTime.Now,
                 level,
                 message,
                 exception != null
-                    ? System.Environment.NewLine + exception
-                    : System.String.Empty);
+                    ? Environment.NewLine + exception
+                    : string.Empty);
             lock (Gate)
             {
                 File.AppendAllText(path, line + Environment.NewLine);
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // Logging must never break the caller. Intentional silent drop.
         }
@@ -115,7 +115,7 @@ public static class McpLogger
             _retentionApplied = true;
             foreach (var file in Directory.GetFiles(directory, "elteno-mcp-*.log"))
             {
-                if (File.GetLastWriteTimeUtc(file) < System.DateTime.UtcNow.AddDays(-14))
+                if (File.GetLastWriteTimeUtc(file) < DateTime.UtcNow.AddDays(-14))
                     File.Delete(file);
             }
         }
