@@ -10,13 +10,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using ZalsaNia.Mcp.LocalProtocol;
-using ZalsaNia.Revit.ToolModel;
 
 namespace RenvaLin.Server
 {
     public sealed class McpPipeServer : IDisposable
     {
-        private readonly LocalProtocolJson _protocol = new LocalProtocolJson((IAgentLog)null);
+        private readonly LocalProtocolJson _protocol = new LocalProtocolJson(null);
         private readonly IMcpToolCatalog _catalog;
         private readonly string _catalogVersion;
         private readonly Func<CancellationToken, Task<McpHostSnapshot>> _snapshotProvider;
@@ -84,8 +83,7 @@ namespace RenvaLin.Server
 
         private NamedPipeServerStream CreatePipe()
         {
-            PipeOptions options = PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly;
-            return new NamedPipeServerStream(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, options);
+            return new NamedPipeServerStream(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         }
 
         private async Task ServeClientAsync(NamedPipeServerStream pipe, CancellationToken serverCancellation)
@@ -113,7 +111,7 @@ namespace RenvaLin.Server
                     }).ConfigureAwait(false);
                     if (!accepted)
                     {
-                        McpLogger.Warn("Rejected local MCP handshake.", null);
+                        McpLogger.Warn("Rejected local MCP handshake.");
                         return;
                     }
                     while (!serverCancellation.IsCancellationRequested && pipe.IsConnected)
@@ -152,7 +150,7 @@ namespace RenvaLin.Server
             {
                 throw new LocalProtocolException("Local protocol payload exceeds 4194304 bytes.");
             }
-            string messageType = Newtonsoft.Json.Linq.JObject.Parse(line)["messageType"]?.Value<string>();
+            string messageType = JObject.Parse(line)["messageType"]?.Value<string>();
             switch (messageType)
             {
                 case "manifest.request":
@@ -248,7 +246,7 @@ namespace RenvaLin.Server
                 }
                 catch (Exception exc)
                 {
-                    McpLogger.Error("Tool invocation failed; correlationId=" + request.CorrelationId + "; tool=" + request.ToolName + "; errorType=" + exc.GetType().Name + ".", null);
+                    McpLogger.Error("Tool invocation failed; correlationId=" + request.CorrelationId + "; tool=" + request.ToolName + "; errorType=" + exc.GetType().Name + ".");
                     await WriteError(writer, request.CorrelationId, "tool_failed", exc.Message).ConfigureAwait(false);
                 }
                 finally
