@@ -129,7 +129,7 @@ namespace ZalsaNia.Revit.Tooling.Documents
 
             if (args.Rows!=null && args.Rows.Count>0)
             {
-                context.Log.Debug($"[FIX] {context.ToolName} bound typed rows grid; rowCount={args.Rows.Count}; " +
+                context.Log.Debug($"{context.ToolName} bound typed rows grid; rowCount={args.Rows.Count}; " +
                     $"cellCount={args.Rows.Sum(r => r!=null?r.Count:0)}.");
             }
             return Task.Run(() =>

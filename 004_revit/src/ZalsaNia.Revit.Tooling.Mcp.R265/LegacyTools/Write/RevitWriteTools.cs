@@ -100,7 +100,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                                     doc.Application.ShortCurveTolerance);
                                 if (normalized.ProjectedToLevelElevation)
                                 {
-                                    _log.Warn($"[FIX:wall-curve] Projected wall segment to level elevation; segmentIndex={segmentIndex}, levelId={level.Id.ToInt64()}, levelElevation={level.Elevation.ToString(CultureInfo.InvariantCulture)}, startZ={segment.Start.Z.ToString(CultureInfo.InvariantCulture)}, endZ={segment.End.Z.ToString(CultureInfo.InvariantCulture)}.");
+                                    _log.Warn($"Projected wall segment to level elevation; segmentIndex={segmentIndex}, levelId={level.Id.ToInt64()}, levelElevation={level.Elevation.ToString(CultureInfo.InvariantCulture)}, startZ={segment.Start.Z.ToString(CultureInfo.InvariantCulture)}, endZ={segment.End.Z.ToString(CultureInfo.InvariantCulture)}.");
                                 }
 
                                 var curve = Line.CreateBound(ToXyz(normalized.Start), ToXyz(normalized.End));
@@ -201,7 +201,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                 var element = doc.GetElement(elementId.ToElementId())
                     ?? throw new InvalidOperationException($"Element {elementId} not found.");
 
-                _log.Debug($"[FIX] modify_element_parameter input; elementId={elementId}; parameterName='{parameterName}'; category={element.Category?.Name ?? "(none)"}.");
+                _log.Debug($"modify_element_parameter input; elementId={elementId}; parameterName='{parameterName}'; category={element.Category?.Name ?? "(none)"}.");
 
                 var parameter = ResolveWritableParameter(element, parameterName, out var resolutionStage);
                 if (parameter != null)
@@ -213,7 +213,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     }
 
                     SetParameter(parameter, value);
-                    _log.Debug($"[FIX] modify_element_parameter resolved via stage='{resolutionStage}'; elementId={elementId}; parameterName='{parameterName}'.");
+                    _log.Debug($"modify_element_parameter resolved via stage='{resolutionStage}'; elementId={elementId}; parameterName='{parameterName}'.");
                     return (1, (long[]?)null, $"Set '{parameterName}' on element {elementId}.");
                 }
 
@@ -222,16 +222,16 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     try
                     {
                         element.Name = value;
-                        _log.Debug($"[FIX] modify_element_parameter resolved via stage='element-name'; elementId={elementId}.");
+                        _log.Debug($"modify_element_parameter resolved via stage='element-name'; elementId={elementId}.");
                         return (1, (long[]?)null, $"Set name to '{value}' on element {elementId}.");
                     }
                     catch (Exception ex)
                     {
-                        _log.Warn($"[FIX] modify_element_parameter Element.Name fallback failed; elementId={elementId}; reason={ex.Message}.");
+                        _log.Warn($"modify_element_parameter Element.Name fallback failed; elementId={elementId}; reason={ex.Message}.");
                     }
                 }
 
-                _log.Warn($"[FIX] modify_element_parameter could not resolve parameter; elementId={elementId}; parameterName='{parameterName}'.");
+                _log.Warn($"modify_element_parameter could not resolve parameter; elementId={elementId}; parameterName='{parameterName}'.");
                 throw new InvalidOperationException(BuildParameterNotFoundMessage(element, elementId, parameterName));
             });
         }
