@@ -16,7 +16,7 @@ using ZalsaNia.Revit.Tooling.Schemas;
 namespace ZalsaNia.Revit.Tooling.Read
 {
     /// <summary>
-    /// CHASH-3 Wave 1 — system type discovery read tool.
+    /// System type discovery read tool.
     ///
     /// Returns every element type for a category that comes from a "system family" —
     /// WallType, FloorType, CeilingType, RoofType. These categories never appear in

@@ -11,7 +11,7 @@ using ZalsaNia.Revit.ToolModel;
 namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
 {
     /// <summary>
-    /// Geometry и compound-structure queries для AI agent (T6.0.2 query batch): solid/geometry summary,
+    /// Geometry и compound-structure queries для AI agent: solid/geometry summary,
     /// materialовые layers wall/floor/ceiling/roof, roof properties, опенинг area, floor boundary,
     /// computed room surfaces и per-material abs quantities. Все 8 public tool'ов = единичные Revit
     /// reads (без transaction). Никакого synthetic preview — только Revit API reads “как есть”.

@@ -12,7 +12,7 @@ using System.ComponentModel;
 namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
 {
     /// <summary>
-    /// Read-only MEP inventory queries: pipes and electrical. T5.5 read surface.
+    /// Read-only MEP inventory queries: pipes and electrical.
     /// All queries MUST stay on the Revit thread through <see cref="IRevitExecutor"/>; the executor
     /// owns marshalling, the tool layer only builds the read.
     /// </summary>
