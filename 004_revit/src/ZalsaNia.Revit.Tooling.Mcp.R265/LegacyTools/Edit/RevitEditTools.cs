@@ -168,7 +168,7 @@ internal sealed class RevitEditTools
                 count++;
             }
 
-            return (count, (long[]?)null, $"Overrode graphics for {count} element(s) in view '{view.Name}'.");
+            return (count, null, $"Overrode graphics for {count} element(s) in view '{view.Name}'.");
         });
     }
 
@@ -203,7 +203,7 @@ internal sealed class RevitEditTools
                 updated.Add(assignment.Name);
             }
 
-            return (updated.Count, (long[]?)null, $"Set {updated.Count} type parameter(s) on type {typeId}: {string.Join(", ", updated)}.");
+            return (updated.Count, null, $"Set {updated.Count} type parameter(s) on type {typeId}: {string.Join(", ", updated)}.");
         });
     }
 
@@ -327,7 +327,7 @@ internal sealed class RevitEditTools
             settings.SetProjectionLineColor(color);
             settings.SetSurfaceForegroundPatternColor(color);
             view.SetElementOverrides(id, settings);
-            return (1, (long[]?)null, $"Colored element {elementId} in view '{view.Name}'.");
+            return (1, null, $"Colored element {elementId} in view '{view.Name}'.");
         });
     }
 

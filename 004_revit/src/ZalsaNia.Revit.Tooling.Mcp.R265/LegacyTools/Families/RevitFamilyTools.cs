@@ -45,7 +45,7 @@ internal sealed class RevitFamilyTools
             if (string.IsNullOrWhiteSpace(typeName))
                 throw new InvalidOperationException("Type name is required.");
             doc.FamilyManager.NewType(typeName);
-            return (1, (long[]?)null, $"Created family type '{typeName}'.");
+            return (1, null, $"Created family type '{typeName}'.");
         });
     }
 

@@ -202,7 +202,7 @@ internal sealed class RevitFilterTools
                 .OrderBy(info => info.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
             _log.Debug($"[Tool.get_type_parameters] type={typeId}, count={list.Count}.");
-            return (IReadOnlyList<RevitParameterInfo>)list;
+            return list;
         });
     }
 

@@ -44,7 +44,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                     .ToList();
 
                 this._log.Debug($"[Tool.get_pipes] count={pipes.Count}.");
-                return (IReadOnlyList<RevitElementInfo>)pipes;
+                return pipes;
             });
 
         public Task<IReadOnlyList<RevitElementInfo>> GetElectricalAsync(
@@ -72,7 +72,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                     .ToList();
 
                 this._log.Debug($"[Tool.get_electrical] count={elements.Count}.");
-                return (IReadOnlyList<RevitElementInfo>)elements;
+                return elements;
             });
 
         private static Document RequireDocument(Autodesk.Revit.UI.UIApplication app)

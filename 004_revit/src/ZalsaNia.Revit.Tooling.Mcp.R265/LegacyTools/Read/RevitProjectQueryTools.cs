@@ -52,7 +52,7 @@ internal sealed class RevitProjectQueryTools
         return _executor.RunOnRevitAsync(app =>
         {
             Document document = RequireDocument(app);
-            List<RevitParameterInfo> parameters = ((Element)document.ProjectInformation).Parameters
+            List<RevitParameterInfo> parameters = document.ProjectInformation.Parameters
                 .Cast<Parameter>()
                 .Select(parameter => new RevitParameterInfo(
                     parameter.Definition?.Name ?? "(unnamed)",

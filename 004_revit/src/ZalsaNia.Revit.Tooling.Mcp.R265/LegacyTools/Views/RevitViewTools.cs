@@ -176,7 +176,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Views
 
                 view.HideElements(ids);
 
-                return (ids.Count, (long[]?)null,
+                return (ids.Count, null,
                     $"Hid {ids.Count} element(s) in view '{view.Name}'.");
             });
         }
@@ -198,7 +198,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Views
 
                 view.IsolateElementsTemporary(ids);
 
-                return (ids.Count, (long[]?)null,
+                return (ids.Count, null,
                     $"Temporarily isolated {ids.Count} element(s) in view '{view.Name}'.");
             });
         }
@@ -237,7 +237,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Views
                     view.SetCategoryHidden(categoryId, false);
                 }
 
-                return (hidden, (long[]?)null,
+                return (hidden, null,
                     $"Isolated category '{categoryName}' in view '{view.Name}': hid {hidden} category(ies).");
             });
         }
@@ -271,7 +271,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Views
                     view.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate);
                 }
 
-                return (ids.Count, (long[]?)null,
+                return (ids.Count, null,
                     $"Reset overrides for {ids.Count} element(s) in view '{view.Name}'.");
             });
         }

@@ -214,7 +214,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
 
                     SetParameter(parameter, value);
                     _log.Debug($"modify_element_parameter resolved via stage='{resolutionStage}'; elementId={elementId}; parameterName='{parameterName}'.");
-                    return (1, (long[]?)null, $"Set '{parameterName}' on element {elementId}.");
+                    return (1, null, $"Set '{parameterName}' on element {elementId}.");
                 }
 
                 if (RevitParameterTokens.IsNameToken(parameterName))
@@ -223,7 +223,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     {
                         element.Name = value;
                         _log.Debug($"modify_element_parameter resolved via stage='element-name'; elementId={elementId}.");
-                        return (1, (long[]?)null, $"Set name to '{value}' on element {elementId}.");
+                        return (1, null, $"Set name to '{value}' on element {elementId}.");
                     }
                     catch (Exception ex)
                     {
@@ -248,7 +248,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     .ToList();
 
                 var deleted = doc.Delete(ids);
-                return (deleted.Count, (long[]?)null, $"Deleted {deleted.Count} element(s) (including dependents).");
+                return (deleted.Count, null, $"Deleted {deleted.Count} element(s) (including dependents).");
             });
         }
 
@@ -284,7 +284,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     affected++;
                 }
 
-                return (affected, (long[]?)null, $"Colored {affected} element(s) in view '{view.Name}'.");
+                return (affected, null, $"Colored {affected} element(s) in view '{view.Name}'.");
             });
         }
 
