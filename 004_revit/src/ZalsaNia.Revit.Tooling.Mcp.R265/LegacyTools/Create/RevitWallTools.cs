@@ -97,7 +97,7 @@ internal sealed class RevitWallTools
         return CreateHostedInstanceAsync("create_window", wallId, windowTypeId, x, y, z);
     }
 
-    public Task<System.Collections.Generic.IReadOnlyList<RevitFamilyTypeInfo>> FindWallTypesByThicknessAsync(
+    public Task<IReadOnlyList<RevitFamilyTypeInfo>> FindWallTypesByThicknessAsync(
         [Description("Target wall thickness in feet.")] double thickness,
         [Description("Tolerance in feet (default 0.01).")] double tolerance = 0.01)
     {
@@ -117,7 +117,7 @@ internal sealed class RevitWallTools
         });
     }
 
-    public Task<System.Collections.Generic.IReadOnlyList<RevitWarningInfo>> GetWallWarningsAsync()
+    public Task<IReadOnlyList<RevitWarningInfo>> GetWallWarningsAsync()
     {
         return _executor.RunOnRevitAsync(app =>
         {

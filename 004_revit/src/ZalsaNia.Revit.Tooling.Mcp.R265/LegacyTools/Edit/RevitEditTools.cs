@@ -148,7 +148,7 @@ internal sealed class RevitEditTools
             var uiDoc = app.ActiveUIDocument ?? throw new InvalidOperationException("No active Revit document.");
             var doc = uiDoc.Document;
             var view = uiDoc.ActiveView ?? throw new InvalidOperationException("No active Revit view.");
-            var color = new global::Autodesk.Revit.DB.Color((byte)Clamp(red, 0, 255), (byte)Clamp(green, 0, 255), (byte)Clamp(blue, 0, 255));
+            var color = new Color((byte)Clamp(red, 0, 255), (byte)Clamp(green, 0, 255), (byte)Clamp(blue, 0, 255));
             var settings = new OverrideGraphicSettings();
             settings.SetProjectionLineColor(color);
             settings.SetSurfaceForegroundPatternColor(color);
@@ -322,7 +322,7 @@ internal sealed class RevitEditTools
                 throw new InvalidOperationException($"Element {elementId} not found.");
             }
 
-            var color = new global::Autodesk.Revit.DB.Color((byte)Clamp(red, 0, 255), (byte)Clamp(green, 0, 255), (byte)Clamp(blue, 0, 255));
+            var color = new Color((byte)Clamp(red, 0, 255), (byte)Clamp(green, 0, 255), (byte)Clamp(blue, 0, 255));
             var settings = new OverrideGraphicSettings();
             settings.SetProjectionLineColor(color);
             settings.SetSurfaceForegroundPatternColor(color);

@@ -80,7 +80,7 @@ internal sealed class RevitProjectTools
         {
             var location = doc.ActiveProjectLocation
                 ?? throw new InvalidOperationException("Active project location is not available.");
-            var current = location.GetProjectPosition(Autodesk.Revit.DB.XYZ.Zero)
+            var current = location.GetProjectPosition(XYZ.Zero)
                 ?? throw new InvalidOperationException("Current project position is not available.");
 
             var creation = doc.Application.Create;
@@ -90,7 +90,7 @@ internal sealed class RevitProjectTools
                 elevation ?? current.Elevation,
                 trueNorthAngleRadians ?? current.Angle);
 
-            location.SetProjectPosition(Autodesk.Revit.DB.XYZ.Zero, position);
+            location.SetProjectPosition(XYZ.Zero, position);
             return (1, null, "Updated project position (survey offsets / true north).");
         });
 
