@@ -101,12 +101,12 @@ internal sealed class RevitProjectTools
     {
         return _executor.RunOnRevitAsync(app =>
         {
-            var doc = app.ActiveUIDocument ?? throw new InvalidOperationException("No active Revit document.");
-            using var transaction = new Transaction(doc.Document, toolName);
+            var uidoc = app.ActiveUIDocument ?? throw new InvalidOperationException("No active Revit document.");
+            using var transaction = new Transaction(uidoc.Document, toolName);
             transaction.Start();
             try
             {
-                var (affected, affectedIds, message) = mutate(doc.Document);
+                var (affected, affectedIds, message) = mutate(uidoc.Document);
                 transaction.Commit();
                 _log.Debug($"[Tool.{toolName}] committed; affected={affected}.");
                 return new RevitWriteResult(true, affected, message, affectedIds);
