@@ -31,17 +31,17 @@ internal sealed class RevitWallTools
     {
         return RunInTransactionAsync("create_wall_type", doc =>
         {
-            var basetype = baseTypeId != null
+            var baseType = baseTypeId != null
                 ? doc.GetElement(RevitElementIdExtensions.ToElementId(baseTypeId.Value)) as WallType
                     ?? throw new InvalidOperationException($"Wall type {baseTypeId.Value} not found.")
                 : null;
-            if (basetype == null)
+            if (baseType == null)
             {
-                basetype = new FilteredElementCollector(doc).OfClass(typeof(WallType))
+                baseType = new FilteredElementCollector(doc).OfClass(typeof(WallType))
                     .Cast<WallType>().FirstOrDefault()
                     ?? throw new InvalidOperationException("No base wall type available.");
             }
-            var newType = (WallType)basetype.Duplicate(name);
+            var newType = (WallType)baseType.Duplicate(name);
             return (1, new long[] { RevitElementIdExtensions.ToInt64(newType.Id) }, $"Created wall type '{name}'.");
         });
     }
