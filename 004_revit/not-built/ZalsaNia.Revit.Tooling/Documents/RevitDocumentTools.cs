@@ -40,7 +40,7 @@ namespace ZalsaNia.Revit.Tooling.Documents
                 + "metadata (rowCount/sheetCount/pageCount, table, sheetName, truncation warnings).",
                 FromParameters(
                     new SchemaProperty("filePath", String("Absolute path to the file on the Revit host machine."), required: true),
-                    new SchemaProperty("maxChars", Integer($"Hard cap on returned text length. Omit or 0 for the default ({20000}).", 0), required: false),
+                    new SchemaProperty("maxChars", Integer($"Hard cap on returned text length. Omit or 0 for the default ({FileDocumentService.DefaultMaxChars}).", 0), required: false),
                     new SchemaProperty("sheet", String("Excel only: sheet name or zero-based index. Omit for the first sheet."), required: false),
                     new SchemaProperty("pageRange", String("PDF only: 1-based page range, e.g. \"1\", \"2-5\", \"1,3,5\". Omit for all pages."), required: false)),
                 RevitToolRegistry.ToolVersion,
