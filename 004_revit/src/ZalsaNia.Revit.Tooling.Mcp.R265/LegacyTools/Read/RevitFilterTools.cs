@@ -317,8 +317,7 @@ internal sealed class RevitFilterTools
 
     private static Document RequireDocument(UIApplication app)
     {
-        var doc = app.ActiveUIDocument?.Document;
-        return doc ?? throw new InvalidOperationException("No active Revit document.");
+        return app.ActiveUIDocument?.Document ?? throw new InvalidOperationException("No active Revit document.");
     }
 
     private static int Clamp(int value) => value <= 0 ? DefaultLimit : Math.Min(value, MaxLimit);
