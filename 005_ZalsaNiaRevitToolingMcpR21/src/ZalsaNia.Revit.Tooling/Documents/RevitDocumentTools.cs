@@ -122,7 +122,7 @@ namespace ZalsaNia.Revit.Tooling.Documents
             if (args.Rows is { Count: > 0 })
             {
                 context.Log.Debug(
-                    $"[FIX] {context.ToolName} bound typed rows grid; " +
+                    $"{context.ToolName} bound typed rows grid; " +
                     $"rowCount={args.Rows.Count}; " +
                     $"cellCount={args.Rows.Sum(r => r?.Count ?? 0)}.");
             }
