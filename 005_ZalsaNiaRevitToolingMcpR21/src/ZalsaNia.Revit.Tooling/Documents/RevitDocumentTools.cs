@@ -40,7 +40,7 @@ namespace ZalsaNia.Revit.Tooling.Documents
                 RevitToolSchemas.FromParameters(
                 [
                     new RevitToolSchemas.SchemaProperty("filePath", RevitToolSchemas.String("Absolute path to the file on the Revit host machine."), true),
-                    new RevitToolSchemas.SchemaProperty("maxChars", RevitToolSchemas.Integer(string.Format("Hard cap on returned text length. Omit or 0 for the default ({0}).", 20000), 0), false),
+                    new RevitToolSchemas.SchemaProperty("maxChars", RevitToolSchemas.Integer(string.Format("Hard cap on returned text length. Omit or 0 for the default ({0}).", FileDocumentService.DefaultMaxChars), 0), false),
                     new RevitToolSchemas.SchemaProperty("sheet", RevitToolSchemas.String("Excel only: sheet name or zero-based index. Omit for the first sheet."), false),
                     new RevitToolSchemas.SchemaProperty("pageRange", RevitToolSchemas.String("PDF only: 1-based page range, e.g. \"1\", \"2-5\", \"1,3,5\". Omit for all pages."), false)
                 ]),
@@ -58,7 +58,7 @@ namespace ZalsaNia.Revit.Tooling.Documents
                 [
                     new RevitToolSchemas.SchemaProperty("filePath", RevitToolSchemas.String("File name (with extension) for the document, e.g. \"report.xlsx\". Saved into the user's configured export folder; any directory component is ignored."), true),
                     new RevitToolSchemas.SchemaProperty("format", RevitToolSchemas.String("Target format. Omit to infer from the file extension.",
-                        ["docx", "xlsx", "csv"]), false),
+                        [FileDocumentService.FormatDocx, FileDocumentService.FormatXlsx, FileDocumentService.FormatCsv]), false),
                     new RevitToolSchemas.SchemaProperty("overwrite", RevitToolSchemas.Boolean("Replace the file if it already exists. Default false."), false),
                     new RevitToolSchemas.SchemaProperty("text", RevitToolSchemas.String("docx: paragraph text (one paragraph per line). csv: raw content when 'table' is omitted."), false),
                     new RevitToolSchemas.SchemaProperty("table", RevitToolSchemas.ArrayOf(RevitToolSchemas.ArrayOf(RevitToolSchemas.String("Cell text."))), false),
@@ -66,7 +66,7 @@ namespace ZalsaNia.Revit.Tooling.Documents
                         RevitToolSchemas.CreateObject(
                         [
                             new RevitToolSchemas.SchemaProperty("value", RevitToolSchemas.String("Cell value: text, a number literal, or a formula like \"=B2*C2\"."), true),
-                            new RevitToolSchemas.SchemaProperty("type", RevitToolSchemas.String("Cell kind. Default 'text'.", ["text", "number", "formula"]), false)
+                            new RevitToolSchemas.SchemaProperty("type", RevitToolSchemas.String("Cell kind. Default 'text'.", [FileDocumentService.CellTypeText, FileDocumentService.CellTypeNumber, FileDocumentService.CellTypeFormula]), false)
                         ]))), false),
                     new RevitToolSchemas.SchemaProperty("sheetName", RevitToolSchemas.String("Excel only: worksheet name. Default 'Sheet1'."), false)
                 ]),
