@@ -207,11 +207,11 @@ public static class RevitProjectAnalyticsTools
         {
             var typeRows = includeDetailedTypes
                 ? category.Types.OrderByDescending(pair => pair.Value)
-                    .ThenBy(pair => pair.Key.Item2, StringComparer.OrdinalIgnoreCase)
+                    .ThenBy(pair => pair.Key.Name, StringComparer.OrdinalIgnoreCase)
                     .Take(Math.Max(remainingRows, 0))
                     .Select(pair => new RevitTypeStatistics(
-                        pair.Key.Item2,
-                        pair.Key.Item3,
+                        pair.Key.Name,
+                        pair.Key.Family,
                         pair.Value))
                     .ToList()
                 : new List<RevitTypeStatistics>();
