@@ -240,7 +240,7 @@ namespace ZalsaNia.Revit.Tooling.Architecture
                 var storyParameter = level.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY);
                 if (storyParameter != null && !storyParameter.IsReadOnly)
                 {
-                    storyParameter.Set(request.IsBuildingStory != false ? 1 : 0);
+                    storyParameter.Set(request.IsBuildingStory ? 1 : 0);
                 }
 
                 ElementId floorPlanId = null;
