@@ -13,7 +13,7 @@ namespace ZalsaNia.Revit.Tooling.Categories
             = new Dictionary<string, string>();
         [JsonProperty("builtinCategory")] public string BuiltinCategory { get; set; } = string.Empty;
         [JsonProperty("domain")] public string Domain { get; set; } = string.Empty;
-        [JsonProperty("aliases")] public IReadOnlyList<string> Aliases { get; set; } = System.Array.Empty<string>();
+        [JsonProperty("aliases")] public IReadOnlyList<string> Aliases { get; set; } = Array.Empty<string>();
     }
 
     public sealed record RevitFilterElementsResult(
