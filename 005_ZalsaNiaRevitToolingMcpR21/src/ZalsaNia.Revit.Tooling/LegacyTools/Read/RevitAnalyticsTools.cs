@@ -55,12 +55,12 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                 var results = ExteriorWalls(doc)
                     .Where(wall => wall.Orientation.DotProduct(target) > 0.5)
                     .Select(wall => new RevitElementInfo(
-                        ((Element)wall).Id.ToInt64(),
-                        ((Element)wall).Name,
-                        ((Element)wall).Category?.Name))
+                        wall.Id.ToInt64(),
+                        wall.Name,
+                        wall.Category?.Name))
                     .ToList();
                 _log.Debug($"[Tool.get_facade_by_direction] dir={direction}, count={results.Count}.");
-                return (IReadOnlyList<RevitElementInfo>)results;
+                return results;
             });
         }
 
@@ -72,8 +72,8 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                 var doc = RequireDocument(app);
                 var exteriorWalls = ExteriorWalls(doc).ToList();
                 double wallArea = exteriorWalls
-                    .Sum(w => ((Element)w).get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED)?.AsDouble() ?? 0);
-                var exteriorWallIds = new HashSet<ElementId>(exteriorWalls.Select(w => ((Element)w).Id));
+                    .Sum(w => w.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED)?.AsDouble() ?? 0);
+                var exteriorWallIds = new HashSet<ElementId>(exteriorWalls.Select(w => w.Id));
                 var openings = new FilteredElementCollector(doc)
                     .WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
                         { BuiltInCategory.OST_Doors, BuiltInCategory.OST_Windows }))
@@ -105,7 +105,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                         element.Id.ToInt64(), element.Name, element.Category?.Name))
                     .ToList();
                 _log.Debug($"[Tool.get_domain_elements] domain={domain}, count={results.Count}.");
-                return (IReadOnlyList<RevitElementInfo>)results;
+                return results;
             });
         }
 
@@ -125,7 +125,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                         element.Id.ToInt64(), element.Name, element.Category?.Name))
                     .ToList();
                 _log.Debug($"[Tool.get_recently_created_elements] count={results.Count}.");
-                return (IReadOnlyList<RevitElementInfo>)results;
+                return results;
             });
         }
 
@@ -136,7 +136,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                 .OfClass(typeof(Wall))
                 .Cast<Wall>()
                 .Where(wall =>
-                    doc.GetElement(((Element)wall).GetTypeId()) is WallType type
+                    doc.GetElement(wall.GetTypeId()) is WallType type
                     && type.Function == WallFunction.Exterior);
         }
 

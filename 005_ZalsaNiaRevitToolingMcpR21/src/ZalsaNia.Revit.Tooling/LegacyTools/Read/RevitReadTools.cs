@@ -62,7 +62,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                         .ToList();
 
                     _log.Debug($"[Tool.get_current_view_elements] count={elements.Count}");
-                    return (IReadOnlyList<RevitElementInfo>)elements;
+                    return elements;
                 });
         }
 
@@ -84,7 +84,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                     .ToList();
 
                 _log.Debug($"[Tool.get_selected_elements] count={elements.Count}");
-                return (IReadOnlyList<RevitElementInfo>)elements;
+                return elements;
             });
         }
 
@@ -106,7 +106,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
                         .ToList();
 
                     _log.Debug($"[Tool.get_available_family_types] count={symbols.Count}");
-                    return (IReadOnlyList<RevitFamilyTypeInfo>)symbols;
+                    return symbols;
                 });
         }
 
