@@ -21,7 +21,7 @@ namespace ZalsaNia.Revit.Tooling.Read
             return new RevitToolDefinition(
                 "get_all_levels",
                 "List all levels in the document (id, name, elevation in feet).",
-                "{\"type\":\"object\",\"properties\":{},\"additionalProperties\":false}",
+                RevitToolSchemas.EmptyObject,
                 RevitToolRegistry.ToolVersion,
                 capabilities,
                 InvokeAllLevelsAsync);

@@ -39,7 +39,7 @@ namespace ZalsaNia.Revit.Tooling.Read
             return new RevitToolDefinition(
                 "get_selected_elements",
                 "List the elements currently selected in Revit (id, name, category).",
-                "{\"type\":\"object\",\"properties\":{},\"additionalProperties\":false}",
+                RevitToolSchemas.EmptyObject,
                 RevitToolRegistry.ToolVersion,
                 capabilities,
                 InvokeSelectedElementsAsync);
