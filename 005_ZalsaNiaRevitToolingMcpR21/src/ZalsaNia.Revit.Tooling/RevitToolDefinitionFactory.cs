@@ -321,8 +321,7 @@ namespace ZalsaNia.Revit.Tooling
 
             var enumerable = type.GetInterfaces().Append(type).FirstOrDefault(candidate =>
                 candidate.IsGenericType
-                && candidate.GetGenericTypeDefinition() == typeof(System.Collections
-                    .Generic.IEnumerable<>));
+                && candidate.GetGenericTypeDefinition() == typeof(IEnumerable<>));
             if (enumerable == null)
             {
                 elementType = typeof(object);

@@ -70,11 +70,11 @@ public static class RevitModelContextTool
         var document = uiDocument.Document;
         var activeView = uiDocument.ActiveView;
 
-        var levels = new Autodesk.Revit.DB.FilteredElementCollector(document)
+        var levels = new FilteredElementCollector(document)
             .OfClass(typeof(Level))
             .Cast<Level>()
             .OrderBy(level => level.Elevation)
-            .Select(level => new ZalsaNia.Revit.ToolModel.RevitModelContextLevel(level.Name, level.Elevation))
+            .Select(level => new RevitModelContextLevel(level.Name, level.Elevation))
             .ToList();
 
         var counts = CoreCategories.ToDictionary(
@@ -93,11 +93,11 @@ public static class RevitModelContextTool
             counts);
     }
 
-    private static int CountCategory(Autodesk.Revit.DB.Document doc, BuiltInCategory category)
+    private static int CountCategory(Document doc, BuiltInCategory category)
     {
         try
         {
-            return new Autodesk.Revit.DB.FilteredElementCollector(doc)
+            return new FilteredElementCollector(doc)
                 .OfCategory(category)
                 .WhereElementIsNotElementType()
                 .GetElementCount();

@@ -57,8 +57,8 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Validation
                     .Count(room => room.Area <= 0);
 
                 var placeableViews = new FilteredElementCollector(doc)
-                    .OfClass(typeof(Autodesk.Revit.DB.View))
-                    .Cast<Autodesk.Revit.DB.View>()
+                    .OfClass(typeof(View))
+                    .Cast<View>()
                     .Where(view => !view.IsTemplate && view.CanBePrinted && view is not ViewSheet)
                     .ToList();
 
@@ -114,7 +114,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Validation
             return _executor.RunOnRevitAsync(app =>
             {
                 var doc = RequireDocument(app);
-                var view = doc.GetElement(viewId.ToElementId()) as Autodesk.Revit.DB.View
+                var view = doc.GetElement(viewId.ToElementId()) as View
                     ?? throw new InvalidOperationException($"View {viewId} not found.");
 
                 var expected = elementIds ?? Array.Empty<long>();
