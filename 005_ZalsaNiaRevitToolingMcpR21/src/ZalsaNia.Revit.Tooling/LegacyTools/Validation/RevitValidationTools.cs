@@ -75,7 +75,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Validation
                 var viewsNotOnSheets = placeableViews.Count(view => !viewsOnSheets.Contains(view.Id));
 
                 var totalElements = new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount();
-                var purgeGuess = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Lines).WhereElementIsNotElementType().GetElementCount();
+                var detailLines = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Lines).WhereElementIsNotElementType().GetElementCount();
 
                 int score = 100;
                 score -= Math.Min(30, warnings.Count / 10);
@@ -102,7 +102,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Validation
                 return new RevitModelHealth(
                     score, grade, totalElements, warnings.Count,
                     inPlaceFamilies, importedCad, unplacedRooms,
-                    viewsNotOnSheets, purgeGuess,
+                    viewsNotOnSheets, detailLines,
                     topWarningKinds, suggestions.ToArray());
             });
         }
