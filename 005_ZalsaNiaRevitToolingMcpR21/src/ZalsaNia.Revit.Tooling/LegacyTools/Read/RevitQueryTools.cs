@@ -221,9 +221,8 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
 
         private static Document RequireDocument(Autodesk.Revit.UI.UIApplication app)
         {
-            var document = app.ActiveUIDocument?.Document
+            return app.ActiveUIDocument?.Document
                 ?? throw new InvalidOperationException("No active Revit document.");
-            return document;
         }
 
         private static int Clamp(int value)
