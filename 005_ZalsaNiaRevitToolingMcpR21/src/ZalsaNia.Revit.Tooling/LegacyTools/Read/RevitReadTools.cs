@@ -125,8 +125,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Read
 
         private static Autodesk.Revit.DB.View RequireActiveView(UIApplication app)
         {
-            var uiDocument = RequireUiDocument(app);
-            return uiDocument.ActiveView ?? throw new InvalidOperationException("No active Revit view.");
+            return RequireUiDocument(app).ActiveView ?? throw new InvalidOperationException("No active Revit view.");
         }
 
         private static int Clamp(int value)
