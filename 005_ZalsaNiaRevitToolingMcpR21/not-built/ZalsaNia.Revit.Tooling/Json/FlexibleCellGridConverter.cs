@@ -75,7 +75,7 @@ internal sealed class FlexibleCellGridConverter : JsonConverter<List<List<CellSp
 
         if (normalizations > 0)
         {
-            _log?.Warn($"[FIX] Tool '{_toolName}' normalized {normalizations} non-standard " +
+            _log?.Warn($"Tool '{_toolName}' normalized {normalizations} non-standard " +
                        "'rows' shape(s) (single cell or scalar where an array/object was expected).");
         }
 

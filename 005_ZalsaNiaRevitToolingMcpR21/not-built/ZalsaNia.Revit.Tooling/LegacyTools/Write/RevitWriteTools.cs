@@ -87,7 +87,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                         {
                             _log.Warn(string.Format(
                                 CultureInfo.InvariantCulture,
-                                "[FIX:wall-curve] Projected wall segment to level elevation; segmentIndex={0}, levelId={1}, levelElevation={2}, startZ={3}, endZ={4}.",
+                                "Projected wall segment to level elevation; segmentIndex={0}, levelId={1}, levelElevation={2}, startZ={3}, endZ={4}.",
                                 i,
                                 level.Id.ToInt64(),
                                 level.Elevation.ToString(CultureInfo.InvariantCulture),
@@ -189,7 +189,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
             {
                 Element element = uidoc.Document.GetElement(elementId.ToElementId())
                                   ?? throw new InvalidOperationException($"Element {elementId} not found.");
-                _log.Debug($"[FIX] modify_element_parameter input; elementId={elementId}; parameterName='{parameterName}'; category={element.Category?.Name ?? "(none)"}.");
+                _log.Debug($"modify_element_parameter input; elementId={elementId}; parameterName='{parameterName}'; category={element.Category?.Name ?? "(none)"}.");
                 Parameter parameter = ResolveWritableParameter(element, parameterName, out string resolutionStage);
                 if (parameter != null)
                 {
@@ -199,7 +199,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     }
 
                     SetParameter(parameter, value);
-                    _log.Debug($"[FIX] modify_element_parameter resolved via stage='{resolutionStage}'; elementId={elementId}; parameterName='{parameterName}'.");
+                    _log.Debug($"modify_element_parameter resolved via stage='{resolutionStage}'; elementId={elementId}; parameterName='{parameterName}'.");
                     return (affected: 1, ids: (long[])null, message: $"Set '{parameterName}' on element {elementId}.");
                 }
 
@@ -208,16 +208,16 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     try
                     {
                         element.Name = value;
-                        _log.Debug($"[FIX] modify_element_parameter resolved via stage='element-name'; elementId={elementId}.");
+                        _log.Debug($"modify_element_parameter resolved via stage='element-name'; elementId={elementId}.");
                         return (affected: 1, ids: (long[])null, message: $"Set name to '{value}' on element {elementId}.");
                     }
                     catch (Exception ex)
                     {
-                        _log.Warn($"[FIX] modify_element_parameter Element.Name fallback failed; elementId={elementId}; reason={ex.Message}.");
+                        _log.Warn($"modify_element_parameter Element.Name fallback failed; elementId={elementId}; reason={ex.Message}.");
                     }
                 }
 
-                _log.Warn($"[FIX] modify_element_parameter could not resolve parameter; elementId={elementId}; parameterName='{parameterName}'.");
+                _log.Warn($"modify_element_parameter could not resolve parameter; elementId={elementId}; parameterName='{parameterName}'.");
                 throw new InvalidOperationException(
                     BuildParameterNotFoundMessage(element, elementId, parameterName));
             });
