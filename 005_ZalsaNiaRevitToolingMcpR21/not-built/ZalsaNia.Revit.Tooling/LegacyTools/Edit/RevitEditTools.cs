@@ -170,7 +170,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Edit
                     }
                 }
 
-                return (applied, (long[])null, $"Overrode graphics for {applied} element(s) in view '{view.Name}'.");
+                return (applied, null, $"Overrode graphics for {applied} element(s) in view '{view.Name}'.");
             });
         }
 
@@ -204,7 +204,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Edit
                     applied.Add(assignment.Name);
                 }
 
-                return (applied.Count, (long[])null, $"Set {applied.Count} type parameter(s) on type {typeId}: {string.Join(", ", applied)}.");
+                return (applied.Count, null, $"Set {applied.Count} type parameter(s) on type {typeId}: {string.Join(", ", applied)}.");
             });
         }
 
@@ -317,7 +317,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Edit
                 overrides.SetProjectionLineColor(color);
                 overrides.SetSurfaceForegroundPatternColor(color);
                 view.SetElementOverrides(id, overrides);
-                return (1, (long[])null, $"Colored element {elementId} in view '{view.Name}'.");
+                return (1, null, $"Colored element {elementId} in view '{view.Name}'.");
             });
         }
 

@@ -146,7 +146,7 @@ internal sealed class RevitGeometryQueryTools
             var perimeter = roof.get_Parameter(BuiltInParameter.HOST_PERIMETER_COMPUTED)?.AsDouble();
             long? levelId = roof.LevelId is { } lvl && lvl != ElementId.InvalidElementId
                 ? lvl.ToInt64()
-                : (long?)null;
+                : null;
 
             _log.Debug($"[Tool.get_roof_properties] id={roofId}, area={area}.");
             return new RevitRoofProperties(

@@ -142,7 +142,7 @@ using ZalsaNia.Revit.Tooling.Compatibility;
             Perimeter: room.Perimeter,
             LevelId: room.LevelId is not null && room.LevelId != ElementId.InvalidElementId
                 ? room.LevelId.ToInt64()
-                : (long?)null);
+                : null);
 
     private static XYZ Center(Element element)
     {

@@ -200,7 +200,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
 
                     SetParameter(parameter, value);
                     _log.Debug($"modify_element_parameter resolved via stage='{resolutionStage}'; elementId={elementId}; parameterName='{parameterName}'.");
-                    return (affected: 1, ids: (long[])null, message: $"Set '{parameterName}' on element {elementId}.");
+                    return (affected: 1, ids: null, message: $"Set '{parameterName}' on element {elementId}.");
                 }
 
                 if (RevitParameterTokens.IsNameToken(parameterName))
@@ -209,7 +209,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     {
                         element.Name = value;
                         _log.Debug($"modify_element_parameter resolved via stage='element-name'; elementId={elementId}.");
-                        return (affected: 1, ids: (long[])null, message: $"Set name to '{value}' on element {elementId}.");
+                        return (affected: 1, ids: null, message: $"Set name to '{value}' on element {elementId}.");
                     }
                     catch (Exception ex)
                     {
@@ -234,7 +234,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     .Where(id => doc.GetElement(id) != null)
                     .ToList();
                 System.Collections.Generic.ICollection<ElementId> deleted = doc.Delete(ids);
-                return (affected: deleted.Count, ids: (long[])null, message: $"Deleted {deleted.Count} element(s) (including dependents).");
+                return (affected: deleted.Count, ids: null, message: $"Deleted {deleted.Count} element(s) (including dependents).");
             });
         }
 
@@ -266,7 +266,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     colored++;
                 }
 
-                return (affected: colored, ids: (long[])null, message: $"Colored {colored} element(s) in view '{view.Name}'.");
+                return (affected: colored, ids: null, message: $"Colored {colored} element(s) in view '{view.Name}'.");
             });
         }
 
