@@ -39,18 +39,18 @@ internal sealed class RevitWallTools
     {
         return RunInTransactionAsync("create_wall_type", doc =>
         {
-            Autodesk.Revit.DB.ElementType? baseType = baseTypeId.HasValue
-                ? doc.GetElement(baseTypeId.Value.ToElementId()) as Autodesk.Revit.DB.WallType
+            ElementType? baseType = baseTypeId.HasValue
+                ? doc.GetElement(baseTypeId.Value.ToElementId()) as WallType
                   ?? throw new InvalidOperationException($"Wall type {baseTypeId.Value} not found.")
                 : null;
             if (baseType == null)
             {
-                baseType = (Autodesk.Revit.DB.ElementType?)new Autodesk.Revit.DB.FilteredElementCollector(doc)
-                               .OfClass(typeof(Autodesk.Revit.DB.WallType)).Cast<Autodesk.Revit.DB.WallType>().FirstOrDefault()
+                baseType = (ElementType?)new FilteredElementCollector(doc)
+                               .OfClass(typeof(WallType)).Cast<WallType>().FirstOrDefault()
                            ?? throw new InvalidOperationException("No base wall type available.");
             }
 
-            var created = (Autodesk.Revit.DB.WallType)baseType.Duplicate(name);
+            var created = (WallType)baseType.Duplicate(name);
             return (1, new[] { created.Id.ToInt64() }, $"Created wall type '{name}'.");
         });
     }
@@ -62,9 +62,9 @@ internal sealed class RevitWallTools
     {
         return RunInTransactionAsync("duplicate_wall_type", doc =>
         {
-            var source = doc.GetElement(wallTypeId.ToElementId()) as Autodesk.Revit.DB.WallType ??
+            var source = doc.GetElement(wallTypeId.ToElementId()) as WallType ??
                          throw new InvalidOperationException($"Wall type {wallTypeId} not found.");
-            var duplicate = (Autodesk.Revit.DB.WallType)source.Duplicate(name);
+            var duplicate = (WallType)source.Duplicate(name);
             return (1, new[] { duplicate.Id.ToInt64() }, $"Duplicated wall type to '{name}'.");
         });
     }
@@ -81,7 +81,7 @@ internal sealed class RevitWallTools
     {
         return RunInTransactionAsync("create_wall_opening", doc =>
         {
-            var wall = doc.GetElement(wallId.ToElementId()) as Autodesk.Revit.DB.Wall ??
+            var wall = doc.GetElement(wallId.ToElementId()) as Wall ??
                        throw new InvalidOperationException($"Wall {wallId} not found.");
             var opening = doc.Create.NewOpening(wall, new XYZ(x1, y1, z1), new XYZ(x2, y2, z2));
             return (1, new[] { opening.Id.ToInt64() }, $"Created opening in wall {wallId}.");
@@ -119,8 +119,8 @@ internal sealed class RevitWallTools
         {
             Document doc = RequireDocument(app);
             List<RevitFamilyTypeInfo> items = new FilteredElementCollector(doc)
-                .OfClass(typeof(Autodesk.Revit.DB.WallType))
-                .Cast<Autodesk.Revit.DB.WallType>()
+                .OfClass(typeof(WallType))
+                .Cast<WallType>()
                 .Where(wallType => Math.Abs(wallType.Width - thickness) <= Math.Abs(tolerance))
                 .Select(wallType => new RevitFamilyTypeInfo(
                     wallType.Id.ToInt64(),
@@ -145,7 +145,7 @@ internal sealed class RevitWallTools
                     warning,
                     ids = warning.GetFailingElements()
                 })
-                .Where(entry => entry.ids.Any(id => doc.GetElement(id) is Autodesk.Revit.DB.Wall))
+                .Where(entry => entry.ids.Any(id => doc.GetElement(id) is Wall))
                 .Take(MaxLimit)
                 .Select(entry => new RevitWarningInfo(
                     entry.warning.GetDescriptionText(),
@@ -160,7 +160,7 @@ internal sealed class RevitWallTools
     {
         return RunInTransactionAsync(toolName, doc =>
         {
-            var wall = doc.GetElement(wallId.ToElementId()) as Autodesk.Revit.DB.Wall ??
+            var wall = doc.GetElement(wallId.ToElementId()) as Wall ??
                        throw new InvalidOperationException($"Wall {wallId} not found.");
             var symbol = doc.GetElement(symbolId.ToElementId()) as FamilySymbol ??
                          throw new InvalidOperationException($"Family type {symbolId} not found.");

@@ -31,7 +31,7 @@ using ZalsaNia.Revit.Tooling.Compatibility;
      }
 
     public Task<RevitRoomInfo> GetRoomInfoAsync(
-        [System.ComponentModel.Description("ElementId of the room.")] long roomId)
+        [Description("ElementId of the room.")] long roomId)
          => _executor.RunOnRevitAsync(uiApi =>
          {
              var doc = RequireDocument(uiApi);
@@ -42,9 +42,9 @@ using ZalsaNia.Revit.Tooling.Compatibility;
          });
 
     public Task<RevitRoomInfo> GetRoomAtPointAsync(
-        [System.ComponentModel.Description("X coordinate (Revit internal feet).")] double x,
-        [System.ComponentModel.Description("Y coordinate (Revit internal feet).")] double y,
-        [System.ComponentModel.Description("Z coordinate (Revit internal feet).")] double z)
+        [Description("X coordinate (Revit internal feet).")] double x,
+        [Description("Y coordinate (Revit internal feet).")] double y,
+        [Description("Z coordinate (Revit internal feet).")] double z)
          => _executor.RunOnRevitAsync(uiApi =>
          {
              var doc = RequireDocument(uiApi);
@@ -56,7 +56,7 @@ using ZalsaNia.Revit.Tooling.Compatibility;
          });
 
     public Task<IReadOnlyList<RevitContour>> GetRoomBoundaryAsync(
-        [System.ComponentModel.Description("ElementId of the room whose boundary loops to return.")] long roomId)
+        [Description("ElementId of the room whose boundary loops to return.")] long roomId)
          => _executor.RunOnRevitAsync(uiApi =>
          {
              var doc = RequireDocument(uiApi);
@@ -76,7 +76,7 @@ using ZalsaNia.Revit.Tooling.Compatibility;
          });
 
     public Task<double> GetElementAreaAsync(
-        [System.ComponentModel.Description("ElementId of the element whose computed area to return (square feet).")] long elementId)
+        [Description("ElementId of the element whose computed area to return (square feet).")] long elementId)
          => _executor.RunOnRevitAsync(uiApi =>
          {
              var doc = RequireDocument(uiApi);
@@ -93,8 +93,8 @@ using ZalsaNia.Revit.Tooling.Compatibility;
          });
 
     public Task<double> MeasureBetweenElementsAsync(
-        [System.ComponentModel.Description("First element ElementId.")] long firstId,
-        [System.ComponentModel.Description("Second element ElementId.")] long secondId)
+        [Description("First element ElementId.")] long firstId,
+        [Description("Second element ElementId.")] long secondId)
          => _executor.RunOnRevitAsync(uiApi =>
          {
              var doc = RequireDocument(uiApi);
@@ -109,13 +109,13 @@ using ZalsaNia.Revit.Tooling.Compatibility;
          });
 
     public Task<IReadOnlyList<RevitElementInfo>> GetElementsInSpatialVolumeAsync(
-        [System.ComponentModel.Description("Volume minimum corner X (feet).")] double minX,
-        [System.ComponentModel.Description("Volume minimum corner Y (feet).")] double minY,
-        [System.ComponentModel.Description("Volume minimum corner Z (feet).")] double minZ,
-        [System.ComponentModel.Description("Volume maximum corner X (feet).")] double maxX,
-        [System.ComponentModel.Description("Volume maximum corner Y (feet).")] double maxY,
-        [System.ComponentModel.Description("Volume maximum corner Z (feet).")] double maxZ,
-        [System.ComponentModel.Description("Maximum number of elements to return (1-1000).")] int maxItems = DefaultLimit)
+        [Description("Volume minimum corner X (feet).")] double minX,
+        [Description("Volume minimum corner Y (feet).")] double minY,
+        [Description("Volume minimum corner Z (feet).")] double minZ,
+        [Description("Volume maximum corner X (feet).")] double maxX,
+        [Description("Volume maximum corner Y (feet).")] double maxY,
+        [Description("Volume maximum corner Z (feet).")] double maxZ,
+        [Description("Maximum number of elements to return (1-1000).")] int maxItems = DefaultLimit)
          => _executor.RunOnRevitAsync(uiApi =>
          {
              var doc = RequireDocument(uiApi);

@@ -233,7 +233,7 @@ namespace ZalsaNia.Revit.Tooling.LegacyTools.Write
                     .Select(id => id.ToElementId())
                     .Where(id => doc.GetElement(id) != null)
                     .ToList();
-                System.Collections.Generic.ICollection<ElementId> deleted = doc.Delete(ids);
+                ICollection<ElementId> deleted = doc.Delete(ids);
                 return (affected: deleted.Count, ids: null, message: $"Deleted {deleted.Count} element(s) (including dependents).");
             });
         }
