@@ -45,7 +45,7 @@ internal sealed class RevitWallTools
                 : null;
             if (baseType == null)
             {
-                baseType = (ElementType?)new FilteredElementCollector(doc)
+                baseType = new FilteredElementCollector(doc)
                                .OfClass(typeof(WallType)).Cast<WallType>().FirstOrDefault()
                            ?? throw new InvalidOperationException("No base wall type available.");
             }
