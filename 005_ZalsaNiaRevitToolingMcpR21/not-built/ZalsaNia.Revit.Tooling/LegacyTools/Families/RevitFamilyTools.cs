@@ -11,7 +11,6 @@ using Autodesk.Revit.UI;
 using ZalsaNia.Revit.Contracts;
 using ZalsaNia.Revit.Tooling.Compatibility;
 using ZalsaNia.Revit.ToolModel;
-using LegacyFamilyLoadOptions = global::Autodesk.Revit.DB.IFamilyLoadOptions;
 
 namespace ZalsaNia.Revit.Tooling.LegacyTools.Families;
 
@@ -316,7 +315,7 @@ internal sealed class RevitFamilyTools
         });
     }
 
-    private sealed class ConservativeFamilyLoadOptions : LegacyFamilyLoadOptions
+    private sealed class ConservativeFamilyLoadOptions : IFamilyLoadOptions
     {
         private readonly bool _overwriteParameterValues;
         private readonly IAgentLog _log;
