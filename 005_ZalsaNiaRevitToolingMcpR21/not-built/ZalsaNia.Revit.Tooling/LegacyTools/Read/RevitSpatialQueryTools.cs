@@ -32,9 +32,9 @@ using ZalsaNia.Revit.Tooling.Compatibility;
 
     public Task<RevitRoomInfo> GetRoomInfoAsync(
         [Description("ElementId of the room.")] long roomId)
-         => _executor.RunOnRevitAsync(uiApi =>
+         => _executor.RunOnRevitAsync(uiApp =>
          {
-             var doc = RequireDocument(uiApi);
+             var doc = RequireDocument(uiApp);
              Room room = doc.GetElement(roomId.ToElementId()) as Room
                  ?? throw new InvalidOperationException($"Room {roomId} not found.");
              _log.Debug($"[Tool.get_room_info] id={roomId}, area={room.Area}.");
@@ -45,9 +45,9 @@ using ZalsaNia.Revit.Tooling.Compatibility;
         [Description("X coordinate (Revit internal feet).")] double x,
         [Description("Y coordinate (Revit internal feet).")] double y,
         [Description("Z coordinate (Revit internal feet).")] double z)
-         => _executor.RunOnRevitAsync(uiApi =>
+         => _executor.RunOnRevitAsync(uiApp =>
          {
-             var doc = RequireDocument(uiApi);
+             var doc = RequireDocument(uiApp);
              Room room = doc.GetRoomAtPoint(new XYZ(x, y, z))
                  ?? throw new InvalidOperationException(
                      $"No room at point ({x}, {y}, {z}).");
@@ -57,9 +57,9 @@ using ZalsaNia.Revit.Tooling.Compatibility;
 
     public Task<IReadOnlyList<RevitContour>> GetRoomBoundaryAsync(
         [Description("ElementId of the room whose boundary loops to return.")] long roomId)
-         => _executor.RunOnRevitAsync(uiApi =>
+         => _executor.RunOnRevitAsync(uiApp =>
          {
-             var doc = RequireDocument(uiApi);
+             var doc = RequireDocument(uiApp);
              Room room = doc.GetElement(roomId.ToElementId()) as Room
                  ?? throw new InvalidOperationException($"Room {roomId} not found.");
 
@@ -77,9 +77,9 @@ using ZalsaNia.Revit.Tooling.Compatibility;
 
     public Task<double> GetElementAreaAsync(
         [Description("ElementId of the element whose computed area to return (square feet).")] long elementId)
-         => _executor.RunOnRevitAsync(uiApi =>
+         => _executor.RunOnRevitAsync(uiApp =>
          {
-             var doc = RequireDocument(uiApi);
+             var doc = RequireDocument(uiApp);
              Element element = doc.GetElement(elementId.ToElementId())
                  ?? throw new InvalidOperationException($"Element {elementId} not found.");
              Parameter? area = element.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED) ?? element.LookupParameter("Area");
@@ -95,9 +95,9 @@ using ZalsaNia.Revit.Tooling.Compatibility;
     public Task<double> MeasureBetweenElementsAsync(
         [Description("First element ElementId.")] long firstId,
         [Description("Second element ElementId.")] long secondId)
-         => _executor.RunOnRevitAsync(uiApi =>
+         => _executor.RunOnRevitAsync(uiApp =>
          {
-             var doc = RequireDocument(uiApi);
+             var doc = RequireDocument(uiApp);
              Element first = doc.GetElement(firstId.ToElementId())
                  ?? throw new InvalidOperationException($"Element {firstId} not found.");
              Element second = doc.GetElement(secondId.ToElementId())
@@ -116,9 +116,9 @@ using ZalsaNia.Revit.Tooling.Compatibility;
         [Description("Volume maximum corner Y (feet).")] double maxY,
         [Description("Volume maximum corner Z (feet).")] double maxZ,
         [Description("Maximum number of elements to return (1-1000).")] int maxItems = DefaultLimit)
-         => _executor.RunOnRevitAsync(uiApi =>
+         => _executor.RunOnRevitAsync(uiApp =>
          {
-             var doc = RequireDocument(uiApi);
+             var doc = RequireDocument(uiApp);
              var outline = new Outline(new XYZ(minX, minY, minZ), new XYZ(maxX, maxY, maxZ));
              var filter = new BoundingBoxIntersectsFilter(outline);
 
