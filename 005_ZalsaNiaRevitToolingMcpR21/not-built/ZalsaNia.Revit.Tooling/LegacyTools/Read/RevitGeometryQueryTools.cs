@@ -172,9 +172,9 @@ internal sealed class RevitGeometryQueryTools
             }
 
             var height = room.UnboundedHeight;
-            var wall = room.Perimeter * height;
-            _log.Debug($"[Tool.get_room_surface_quantities] id={roomId}, floor={room.Area}, wall={wall}.");
-            return new RevitRoomSurfaceQuantities(room.Area, room.Area, wall, room.Volume);
+            var wallArea = room.Perimeter * height;
+            _log.Debug($"[Tool.get_room_surface_quantities] id={roomId}, floor={room.Area}, wall={wallArea}.");
+            return new RevitRoomSurfaceQuantities(room.Area, room.Area, wallArea, room.Volume);
         });
     }
 
