@@ -46,9 +46,8 @@ internal sealed class RevitProjectQueryTools
         => _executor.RunOnRevitAsync(app =>
         {
             var doc = RequireDocument(app);
-            var info = doc.ProjectInformation;
 
-            var parameters = info.Parameters.Cast<Parameter>()
+            var parameters = doc.ProjectInformation.Parameters.Cast<Parameter>()
                 .Select(parameter => new RevitParameterInfo(
                     parameter.Definition?.Name ?? "(unnamed)",
                     parameter.HasValue ? parameter.AsValueString() ?? parameter.AsString() : null,
